@@ -9,7 +9,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 namespace TORTELIN {
 public sealed partial class MainForm : Form {
- async Task<object> SendWarbondMail(string id){
+ async Task<object> CheckWarbondProgram(string id){
   // The page script waits at most 4 s for a first answer (then returns whatever it found, or an
   // empty object) and polls every 250 ms until 14 s of page time at most. It clears delivery and
   // deliveryerrors on the program before returning it.
@@ -100,7 +100,7 @@ public sealed partial class MainForm : Form {
   return result;
  }
  [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async Task<object> CurrentUpgradeOffers(){try{
-  var session=await CurrentSection(() => ReadCurrentOffersSession(),"currentUpgrades");
+  var session=await CurrentSection(() => ReadOfferTemplateSession(),"currentUpgrades");
   if(session is Dictionary<string,object> sessionFailure && sessionFailure.ContainsKey("error"))return sessionFailure;
   // A session that is not a dictionary counts as "no current offers", not as an error.
   var au=session as Dictionary<string,object>; if(au==null)return new{ok=true,current=false};
@@ -138,7 +138,7 @@ public sealed partial class MainForm : Form {
   var warbond=CurrentWarbondOffers();
   return new{ok=true,store=await offers,upgrades=await upgrades,warbond=await warbond};
  }
- [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async Task<object> ReadCurrentOffersSession(){
+ [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async Task<object> ReadOfferTemplateSession(){
   string raw=await OfferTemplateCapture.ReadAsync(rsi);
   if(raw==null)return new Dictionary<string,object>{{"TORTELIN_SESSION_MISS",true},{"diag","TEMPLATE"}};
   var root=Json.ParseLoose(raw);
@@ -173,7 +173,7 @@ public sealed partial class MainForm : Form {
  }
  async void dh(object s,EventArgs e){
   CheckImportTimeout();
-  if(pending){await ProbeAccount();await TryStart();}
+  if(pending){await ProbeAccountForImport();await TryStart();}
  }
  /// <summary>
  /// Setting closing first makes the RSI form's closing handler let its form close instead of hiding
@@ -228,8 +228,8 @@ public sealed partial class MainForm : Form {
   if((scanning?"about:blank":UrlPolicy.InstalledSource)!=rsi.Source.AbsoluteUri)FinishError("Navigation RSI inattendue. Aucune donnée incomplète n’a été enregistrée.");
  }
  void du(object s,CoreWebView2ProcessFailedEventArgs e){if(pending||scanning)FinishError("La fenêtre RSI s'est arrêtée. Ferme puis relance l'application.");}
- void eo(object s,CoreWebView2NavigationStartingEventArgs e){if(loggingOut||closing||!UrlPolicy.RSI(e.Uri))e.Cancel=true;}
- static void ep(object s,CoreWebView2NewWindowRequestedEventArgs e)=>e.Handled=true;
- static void eq(object s,CoreWebView2PermissionRequestedEventArgs e)=>e.State=CoreWebView2PermissionState.Deny;
- static void er(object s,CoreWebView2DownloadStartingEventArgs e)=>e.Cancel=true;
+ void OnNavigationStarting(object s,CoreWebView2NavigationStartingEventArgs e){if(loggingOut||closing||!UrlPolicy.RSI(e.Uri))e.Cancel=true;}
+ static void OnNewWindowRequested(object s,CoreWebView2NewWindowRequestedEventArgs e)=>e.Handled=true;
+ static void OnPermissionRequested(object s,CoreWebView2PermissionRequestedEventArgs e)=>e.State=CoreWebView2PermissionState.Deny;
+ static void OnDownloadStarting(object s,CoreWebView2DownloadStartingEventArgs e)=>e.Cancel=true;
 }}

@@ -45,7 +45,7 @@ namespace TORTELIN
             if (Json.Get(store.State, "rsiLoggedOut") is bool && (bool)Json.Get(store.State, "rsiLoggedOut")) { connectionStatus = "disconnected"; return; }
             // Any startup failure, including the already-opening exception, leaves the status as
             // unknown instead of crashing initialisation.
-            try { await EnsureRsi(false); } catch { connectionStatus = "unknown"; Notify(false); }
+            try { await EnsureRsiSignIn(false); } catch { connectionStatus = "unknown"; Notify(false); }
         }
         private async void OnNavigationCompleted(object s, CoreWebView2NavigationCompletedEventArgs e)
         {
@@ -56,7 +56,7 @@ namespace TORTELIN
             await ProbeAccount();
             await TryStart();
         }
-        private async Task EnsureRsi(bool show)
+        private async Task EnsureRsiSignIn(bool show)
         {
             if (rsi != null && rsi.CoreWebView2 != null) { if (show) { rsiForm.Opacity = 1; rsiForm.ShowInTaskbar = true; rsiForm.Show(this); rsiForm.Activate(); } return; }
             // A second call while the first is still awaiting WebView2 setup throws rather than

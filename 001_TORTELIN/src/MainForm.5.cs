@@ -9,12 +9,6 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace TORTELIN {
     public sealed partial class MainForm : Form {
-        private string job = "";
-        private bool pending;
-        private bool scanning;
-        private bool closing;
-        private bool probing;
-        private string probingJob = "";
         /// <summary>
         /// Runs on each poll until the hangar import starts. A call made while an earlier probe for
         /// the same job is still awaiting returns at once. A changed job may start a new probe
@@ -80,8 +74,6 @@ namespace TORTELIN {
                 } catch (Exception exc) { if (job == active) FinishError("Impossible de démarrer la lecture : " + exc.Message); }
             } finally { if (probingJob == active) probing = false; }
         }
-        private bool loggingOut;
-        private bool accountProbing;
         private async Task ProbeAccount() {
             if (closing || loggingOut || accountProbing || rsi == null || rsi.CoreWebView2 == null || !UrlPolicy.RSI(rsi.CoreWebView2.Source)) return;
             // A connected account already on the hangar is re-checked at most every 30 seconds.

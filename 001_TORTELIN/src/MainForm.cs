@@ -188,6 +188,7 @@ namespace TORTELIN
             };
             deepLinkTimer.Start();
             Shown += async (s, e) => await InitializeDashboard();
+            sessionTimer.Tick += dh;
             // The status poll only runs during a scan. An error text reported by the page script
             // ends the import through FinishError.
             timer.Tick += async (s, e) =>
@@ -259,7 +260,7 @@ namespace TORTELIN
                 // The dashboard may only navigate within UrlPolicy.Dashboard. Clipboard is the
                 // only permission it can be granted, and downloads are always cancelled.
                 dashboard.CoreWebView2.NavigationStarting += (s, e) => { if (!UrlPolicy.Dashboard(e.Uri)) e.Cancel = true; };
-                dashboard.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.Clipboard || !UrlPolicy.Dashboard(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
+                dashboard.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.ClipboardRead || !UrlPolicy.Dashboard(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
                 dashboard.CoreWebView2.DownloadStarting += (s, e) => e.Cancel = true;
                 dashboard.CoreWebView2.AddHostObjectToScript("tortelin", new HostBridge(this));
                 dashboard.WebMessageReceived += OnUiMessage;
@@ -437,14 +438,15 @@ namespace TORTELIN
                     return;
                 await Task.Delay(250);
                 if (pending && !scanning && !probing && !closing && rsi.CoreWebView2 != null && UrlPolicy.Hangar(rsi.CoreWebView2.Source))
-                    await ProbeAccount();
+                    await ProbeAccountForImport();
             };
             // Popups never open a new window. Allowed URLs are loaded in the same view and
             // everything else is dropped.
             rsi.CoreWebView2.NewWindowRequested += (s, e) => { if (UrlPolicy.App(e.Uri)) rsi.CoreWebView2.Navigate(e.Uri); e.Handled = true; };
-            rsi.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.Clipboard || !UrlPolicy.App(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
+            rsi.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.ClipboardRead || !UrlPolicy.App(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
             rsi.CoreWebView2.DownloadStarting += (s, e) => e.Cancel = true;
             rsi.CoreWebView2.WebMessageReceived += OnRsiMessage;
+            rsi.CoreWebView2.ProcessFailed += du;
             rsi.CoreWebView2.Navigate(UpgradeUrl);
             if (show)
                 rsiForm.Show();
@@ -503,6 +505,7 @@ namespace TORTELIN
                 Dictionary<string, object> request = Json.Parse(e.WebMessageAsJson);
                 string id = Json.Text(request, "id");
                 method = Json.Text(request, "method");
+                if (method.Length == 0) { Receive(sender, e); return; }
                 object payload = Json.Get(request, "payload") ?? new Dictionary<string, object>();
                 if (method == "deleteProfile")
                 {
@@ -514,13 +517,13 @@ namespace TORTELIN
                 {
                     // Only one warbond send can run at a time. The flag is reset in finally so
                     // that a failed send does not block later ones.
-                    try { if (method == "warbondCheck") Reply(id, await CheckWarbonds(payload), null); else if (method == "currentWarbondOffers") Reply(id, await FetchCurrentWarbonds(payload), null); else if (method == "warbondSend") { if (sendingWarbond) throw new Exception("Un envoi de bon est déjà en cours."); sendingWarbond = true; try { Reply(id, await SendWarbonds(payload), null); } finally { sendingWarbond = false; } } else if (method == "probe") { ProbeAccount(); Reply(id, new { status = (connectionStatus == "disconnected" ? "login" : "ready") }, null); } else { await TryStart(); Reply(id, new { message = store.State["progress"] }, null); } }
+                    try { if (method == "warbondCheck") Reply(id, await CheckWarbonds(payload), null); else if (method == "currentWarbondOffers") Reply(id, await FetchCurrentWarbondOffers(), null); else if (method == "warbondSend") { if (sendingWarbond) throw new Exception("Un envoi de bon est déjà en cours."); try { Reply(id, await SendWarbondMail(Json.Text(payload, "id")), null); } finally { sendingWarbond = false; } } else if (method == "probe") { ProbeAccount(); Reply(id, new { status = (connectionStatus == "disconnected" ? "login" : "ready") }, null); } else { await TryStart(); Reply(id, new { message = store.State["progress"] }, null); } }
                     catch (Exception ex) { if (method != "probe") store.Progress("error", "L’import n’a pas pu démarrer : " + ex.Message, Pages()); Notify(true); Reply(id, null, ex.Message); }
                     return;
                 }
                 object result;
                 if (method == "state") result = store.State;
-                else if (method == "marketPrices") result = await GetMarketPrices(payload);
+                else if (method == "marketPrices") result = await ResolveWarbondOffers(payload);
                 else if (method == "euroPricing") result = await GetEuroPricing();
                 else if (method == "getMail") result = PublicMailConfig();
                 else if (method == "testMail") { if (sendingWarbond) throw new Exception("Un envoi utilise temporairement le serveur. Réessaie dans quelques secondes."); sendingWarbond = true; try { await SendMail(PublicMailConfig(), "iFCAP", "TORTELIN — test d’envoi iFCAP", "Test d’envoi TORTELIN / iFCAP réussi.\r\nAucun contrat RSI n’a été traité.", false); } finally { sendingWarbond = false; } result = new { ok = true }; }
@@ -550,7 +553,7 @@ namespace TORTELIN
             }
         }
 
-        private async Task<object> GetPlayerProfile()
+        private async Task<object> ReadPlayerProfileFromPage()
         {
             // The handle falls back to mainEnlisted when displayName is empty. An account with
             // neither name is rejected.
@@ -564,7 +567,7 @@ namespace TORTELIN
             return new { handle = handle, avatar = Json.Text(user, "avatar") };
         }
 
-        private async Task RefreshCatalog()
+        private async Task RefreshCatalogFromPage()
         {
             // The page catalog script is only used when the stored catalog was never accepted or
             // is due for a refresh.
@@ -629,7 +632,7 @@ namespace TORTELIN
             store.Progress("starting", "Vérification de votre compte RSI…", 0);
             Notify(false);
             rsiForm.Show();
-            await ProbeAccount();
+            await ProbeAccountForImport();
         }
 
         private void OnRsiMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
@@ -783,9 +786,10 @@ namespace TORTELIN
         /// <summary>
         /// This checks who is logged into RSI and decides what a pending import does next. If it is
         /// the same account, an inventory exists and no forced import was asked for, it finishes
-        /// without scanning. Otherwise it starts BeginImport.
+        /// without scanning. Otherwise a pending import with a job moves on to Evaluate, which
+        /// starts the scanner; one without a job starts BeginImport.
         /// </summary>
-        private async Task ProbeAccount()
+        private async Task ProbeAccountForImport()
         {
             if (probing || scanning || accountProbing || loggingOut || rsi == null || rsi.CoreWebView2 == null || !UrlPolicy.Hangar(rsi.CoreWebView2.Source))
                 return;
@@ -841,6 +845,8 @@ namespace TORTELIN
                     store.Progress("complete", "Compte RSI synchronisé. Ton inventaire enregistré est conservé.", Pages());
                     Notify(true);
                 }
+                else if (pending && job.Length > 0)
+                    await Evaluate();
                 else if (pending || (sameAccount && !store.HasInventory))
                 {
                     await BeginImport(false);
@@ -867,12 +873,12 @@ namespace TORTELIN
                 {
                     try { await Task.Delay(950); } catch { }
                     if (pending && !scanning && !closing && rsi != null && rsi.CoreWebView2 != null && UrlPolicy.Hangar(rsi.CoreWebView2.Source))
-                        await ProbeAccount();
+                        await ProbeAccountForImport();
                 }
             }
         }
 
-        private async Task<string> ReadIdentity(string script)
+        private async Task<string> ReadIdentityInRsiPage(string script)
         {
             return await rsi.CoreWebView2.ExecuteScriptAsync(script);
         }
@@ -954,7 +960,7 @@ namespace TORTELIN
             return int.TryParse(Json.Text(obj, field), out value) && value >= 0 ? value : -1;
         }
 
-        private async Task<string> MarketPost(MarketClient client, string url, object body)
+        private async Task<string> PostStoreEndpoint(MarketClient client, string url, object body)
         {
             // Only the two known store GraphQL endpoints may be posted to, whatever URL the caller
             // passes.
@@ -964,9 +970,9 @@ namespace TORTELIN
             return answer.Text;
         }
 
-        private async Task<object> MarketQuery(MarketClient client, string query)
+        private async Task<object> QueryStoreEndpoint(MarketClient client, string query)
         {
-            object parsed = Json.Parse(await MarketPost(client, MarketUrl, new { query = query }));
+            object parsed = Json.Parse(await PostStoreEndpoint(client, MarketUrl, new { query = query }));
             object errors = Json.Get(parsed, "errors");
             // A GraphQL response can be HTTP 200 and still carry errors, so any non-empty "errors"
             // list counts as a refusal.
@@ -989,7 +995,7 @@ namespace TORTELIN
                     throw new Exception("Aucune offre RSI n’est chargée pour le moment.");
                 using (MarketClient client = new MarketClient(rsi, MarketUrl, CancellationToken.None))
                 {
-                    object product = Json.Parse(await MarketPost(client, MarketUrl, new { query = "query StoreUxcatalogAvailabilityQuery(\n  $name: String!\n  $context: ContextInput\n  ) {\n  store(name: \"pledge\", browse: true) {\n    context(value: $context) {\n      pricing {\n        currency\n        exchangeRate\n        isTaxInclusive\n        taxRate\n      }\n    }\n    products(query: {slug: {eq: $name}}) {\n      id\n      title\n      skus {\n        id\n        title\n        available\n      }\n    }\n  }\n}" }));
+                    object product = Json.Parse(await PostStoreEndpoint(client, MarketUrl, new { query = "query StoreUxcatalogAvailabilityQuery(\n  $name: String!\n  $context: ContextInput\n  ) {\n  store(name: \"pledge\", browse: true) {\n    context(value: $context) {\n      pricing {\n        currency\n        exchangeRate\n        isTaxInclusive\n        taxRate\n      }\n    }\n    products(query: {slug: {eq: $name}}) {\n      id\n      title\n      skus {\n        id\n        title\n        available\n      }\n    }\n  }\n}" }));
                     object item = Json.Get(Json.Get(Json.Get(Json.Get(product, "data"), "store"), "products"), 0);
                     if (item == null)
                         throw new Exception("Le bon d’achat RSI est introuvable ou temporairement indisponible.");
@@ -1104,14 +1110,14 @@ namespace TORTELIN
             }
         }
 
-        private async Task<object> GetEuroPricing()
+        private async Task<object> GetStorePricingContext()
         {
             try
             {
                 using (MarketClient client = new MarketClient(rsi, CurrentStoreUrl, CancellationToken.None))
                 {
                     string query = "query Pricing { store { context { pricing { currency exchangeRate isTaxInclusive taxRate } } } }";
-                    return new { wallet = "", quoteUuid = "euro-pricing", offers = new[] { new { pricing = Json.Get(Json.Get(Json.Get(Json.Get(Json.Parse(await MarketPost(client, CurrentStoreUrl, new { query = query })), "data"), "store"), "context"), "pricing"), pledgePrice = 0, differenceExact = true, model = "", available = true } }, warnings = new object[0] };
+                    return new { wallet = "", quoteUuid = "euro-pricing", offers = new[] { new { pricing = Json.Get(Json.Get(Json.Get(Json.Get(Json.Parse(await PostStoreEndpoint(client, CurrentStoreUrl, new { query = query })), "data"), "store"), "context"), "pricing"), pledgePrice = 0, differenceExact = true, model = "", available = true } }, warnings = new object[0] };
                 }
             }
             catch (Exception ex)

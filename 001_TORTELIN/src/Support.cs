@@ -67,6 +67,11 @@ namespace TORTELIN
             return result;
         }
         public static string Encode(object value) { return Codec.Serialize(value); }
+        public static string String(string value) { throw new NotImplementedException(); }
+        public static bool Truthy(object value, string key) { throw new NotImplementedException(); }
+        public static object ParseLoose(string value) { throw new NotImplementedException(); }
+        public static List<Dictionary<string, object>> ListDict(object value) { throw new NotImplementedException(); }
+        public static object Get(object value, int index) { throw new NotImplementedException(); }
         public static long Now()
         {
             // Milliseconds since the Unix epoch in UTC, for example 1 second after the epoch gives
