@@ -154,5 +154,10 @@ if(savedForCurrentHandle)return saved;
 throw;
 }
 }
+
+        // PLACEHOLDER until its issue is resolved.
+        private Task<object> CaptureScreenshot() { throw new NotImplementedException(); }
+        private void ViewScreenshot(string dataUrl) { throw new NotImplementedException(); }
+        private object DeleteScreenshot(string dataUrl) { throw new NotImplementedException(); }
 }
 }

@@ -122,5 +122,12 @@ namespace TORTELIN {
                 } finally { form.Dispose(); if (identityForm == form) identityForm = null; }
             }
         }
-    }
+    
+
+        // PLACEHOLDER until its issue is resolved.
+        private string AssetBrowserScript(string path, string body = null) { throw new NotImplementedException(); }
+        private Task ApplyScannerResources(bool scanning) { throw new NotImplementedException(); }
+        private Task ensureRunning() { throw new NotImplementedException(); }
+        private Task CloseActiveSession() { throw new NotImplementedException(); }
+}
 }

@@ -146,5 +146,9 @@ namespace TORTELIN {
             if (Json.Get(response, "errors") != null || Json.Get(response, "data") == null) throw new Exception("RSI n’a pas confirmé la liste des offres.");
             return Json.Get(Json.Get(response, "data"), "store");
         }
-    }
+    
+
+        // PLACEHOLDER until its issue is resolved.
+        private Task SendMail(object config, string fromName, string subject, string body, bool html) { throw new NotImplementedException(); }
+}
 }

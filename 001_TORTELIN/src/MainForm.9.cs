@@ -140,5 +140,12 @@ namespace TORTELIN
             }
             finally { fetchingCurrentWarbonds = false; }
         }
-    }
+    
+
+        // PLACEHOLDER until its issue is resolved.
+        private static string SanitizeDiagnostic(string value) { throw new NotImplementedException(); }
+        private Task CreateRequestContexts() { throw new NotImplementedException(); }
+        private void BringShopToFront() { throw new NotImplementedException(); }
+        private Task<object> CurrentWarbondOffers() { throw new NotImplementedException(); }
+}
 }
