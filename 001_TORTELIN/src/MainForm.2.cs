@@ -51,7 +51,9 @@ public sealed partial class MainForm : Form {
  /// result must pass UrlPolicy.RSI and stay under /pledge/, otherwise an empty string is returned.
  /// </summary>
  static string OfficialOffer(string value){return Uri.TryCreate(new Uri("https://robertsspaceindustries.com"),value,out var u) && UrlPolicy.RSI(u.AbsoluteUri) && u.AbsolutePath.StartsWith("/pledge/",StringComparison.OrdinalIgnoreCase) ? u.AbsoluteUri : "";}
- async Task<object> StoreQuery(MarketClient client,string query,object variables){
+ // The answer is given as a dictionary, the shape its callers read (is Dictionary, Json.Get).
+ async Task<object> StoreQuery(MarketClient client,string query,object variables)=>Json.Map(await StoreAnswer(client,query,variables));
+ async Task<object> StoreAnswer(MarketClient client,string query,object variables){
   var response=await client.PostGraphAsync(query,variables);
   var body=Json.Parse(await response.Content.ReadAsStringAsync());
   var data=Json.Get(body,"data");
@@ -76,7 +78,7 @@ public sealed partial class MainForm : Form {
    if(ccu is Dictionary<string,object> failed2 && failed2.ContainsKey("error"))return failed2;
    }
   var resources=new List<object>();
-  void add(object response){var r=(Json.Get(Json.Get(Json.Get(response,"data"),"store"),"resources") as List<object>); if(r!=null)foreach(var x in r) resources.Add(x);}
+  void add(object response){var r=(Json.Get(Json.Get(Json.Get(response,"data"),"store"),"resources") as object[]); if(r!=null)foreach(var x in r) resources.Add(x);}
   add(ship);add(ccu);
   var offers=new List<Dictionary<string,object>>();
   foreach(var v in resources){var v2=(Dictionary<string,object>)v;
@@ -84,9 +86,9 @@ public sealed partial class MainForm : Form {
    // Items with an empty type are kept. Items with any type other than "goods" are skipped,
    // compared without regard to case.
    if(nativeType.Length>0 && !nativeType.Equals("goods",StringComparison.OrdinalIgnoreCase))continue;
-   // The price arrives as a JSON number and is cut toward zero to an int. This cast throws when
-   // the price is missing.
-   int price=(int)(double)Json.Get(Json.Get(v2,"nativepricing"),"price");
+   // The price arrives as a JSON number and is cut toward zero to an int. A missing price gives 0,
+   // so the item is dropped below.
+   int price=(int)Convert.ToDouble(Json.Get(Json.Get(v2,"nativepricing"),"price"));
    // Uses the slug when it is a string and falls back to the name alias. Offers with no key or a
    // price of zero or less are dropped.
    string key=Json.Get(v2,"slug")is string s?s:UiCollections.Text(v2,"название");
@@ -100,7 +102,7 @@ public sealed partial class MainForm : Form {
   return result;
  }
  [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async Task<object> CurrentUpgradeOffers(){try{
-  var session=await CurrentSection(() => ReadOfferTemplateSession(),"currentUpgrades");
+  var session=Json.Map(await CurrentSection(() => ReadOfferTemplateSession(),"currentUpgrades"));
   if(session is Dictionary<string,object> sessionFailure && sessionFailure.ContainsKey("error"))return sessionFailure;
   // A session that is not a dictionary counts as "no current offers", not as an error.
   var au=session as Dictionary<string,object>; if(au==null)return new{ok=true,current=false};

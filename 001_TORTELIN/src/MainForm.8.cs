@@ -84,7 +84,7 @@ await client.DownloadStringTaskAsync(client.Headers[HttpRequestHeader.Referer]);
 client.UseSessionHeader();
 await MarketPost(client, "https://robertsspaceindustries.com/api/store/setCurrency", new { currency = "EUR" });
 object rulesData = await StoreQuery(client, "query { store(name: \"pledge\", browse: true) { extras: browseFilter(type: \"pledge_addons\") { resources { id } } packages: browseFilter(type: \"pledge_package_list\") { resources { id } } } }", new { });
-object rules = rulesData;
+object rules = Json.Get(Json.Get(rulesData, "data"), "store");
 // Both extras and package categories are searched, with empty and duplicate ids dropped.
 string[] permitted = (Json.Array(Json.Get(Json.Get(rules, "extras"), "resources")) ?? new object[0]).Concat(Json.Array(Json.Get(Json.Get(rules, "packages"), "resources")) ?? new object[0]).Select(p => Json.Text(p, "id")).Where(p => p.Length > 0).Distinct().ToArray();
 if (permitted.Length == 0) throw new Exception("Les catégories de la boutique RSI sont indisponibles.");
@@ -95,7 +95,7 @@ bool complete = false;
 const string search = "query TORTELINCurrentOffers($query: SearchQuery) { store(name: \"pledge\", browse: true) { context { pricing { currencyCode exponent taxInclusive } } search(query: $query) { resources { __typename id name title url type media { thumbnail { slideshow storeSmall } } price { amount discounted taxDescription discountDescription } stock { available } ... on TySku { isWarbond isPackage isVip } } } } }";
 for (int page = 1; page <= 40; page++)
 {
-    object data = await StoreQuery(client, search, new { query = new { facets = new { ids = permitted }, perPage = 100, page = page } });
+    object data = Json.Get(Json.Get(await StoreQuery(client, search, new { query = new { facets = new { ids = permitted }, perPage = 100, page = page } }), "data"), "store");
     object priceInfo = Json.Get(Json.Get(data, "context"), "pricing");
     if (Json.Text(priceInfo, "currencyCode") != "EUR" || Price(priceInfo, "exponent") != 2 || !(Json.Get(priceInfo, "taxInclusive") is bool)) throw new Exception("RSI n’a pas confirmé les prix en euros.");
     // Every page must report the same pricing context as the first, otherwise prices from

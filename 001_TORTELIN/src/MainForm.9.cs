@@ -140,12 +140,37 @@ namespace TORTELIN
             }
             finally { fetchingCurrentWarbonds = false; }
         }
-    
-
-        // PLACEHOLDER until its issue is resolved.
-        private static string SanitizeDiagnostic(string value) { throw new NotImplementedException(); }
-        private Task CreateRequestContexts() { throw new NotImplementedException(); }
-        private void BringShopToFront() { throw new NotImplementedException(); }
-        private Task<object> CurrentWarbondOffers() { throw new NotImplementedException(); }
+        /// <summary>
+        /// The text as the inside of a quoted GraphQL string: quotes, backslashes and control
+        /// characters are escaped, so it cannot end the literal.
+        /// </summary>
+        private static string SanitizeDiagnostic(string value)
+        {
+            string quoted = Json.Encode(value ?? "");
+            return quoted.Substring(1, quoted.Length - 2);
+        }
+        /// <summary>
+        /// The RSI page asks the upgrade API for its auth and context tokens (as ResolveWarbondOffers
+        /// does for its own client) before its offer template is read.
+        /// </summary>
+        private Task CreateRequestContexts()
+        {
+            return rsi.CoreWebView2.ExecuteScriptAsync("['/api/account/v2/setAuthToken','/api/ship-upgrades/setContextToken'].forEach(function(u){fetch(u,{method:'POST',credentials:'include',headers:{'Content-Type':'application/json'},body:'{}'})});");
+        }
+        /// <summary>
+        /// The RSI window, when it is open, comes in front while the store is read.
+        /// </summary>
+        private void BringShopToFront()
+        {
+            if (rsiForm != null) { rsiForm.Show(); rsiForm.Activate(); }
+        }
+        /// <summary>
+        /// The Warbond store offers and the Warbond CCUs, read from the store; a part that fails
+        /// gives its saved copy with the error (LoadBuyOffers).
+        /// </summary>
+        private async Task<object> CurrentWarbondOffers()
+        {
+            return new { shop = await LoadBuyOffers("shop", BuyWarbondStore), ccu = await LoadBuyOffers("ccu", BuyCurrentEligibility) };
+        }
 }
 }

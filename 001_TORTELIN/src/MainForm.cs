@@ -1032,7 +1032,7 @@ namespace TORTELIN
                         queries.Add("query StoreUxcatalogProductEquivalentsQuery(\n $name: String!\n ) {\n store(name: $name, browse: true) {\n products {\n skus {\n id\n available\n }\n __typename\n }\n __typename\n }\n " + selected + "}");
                     }
                     List<object> pages = new List<object>();
-                    string[] authorization = new string[1];
+                    string[] authorization = new string[] { client.AddAuthorization(null) };
                     List<Task<MarketResponse>>[] futures = new List<Task<MarketResponse>>[queries.Count];
                     for (int index = 0; index < queries.Count; index++)
                     {
