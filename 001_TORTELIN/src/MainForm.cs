@@ -259,7 +259,7 @@ namespace TORTELIN
                 // The dashboard may only navigate within UrlPolicy.Dashboard. Clipboard is the
                 // only permission it can be granted, and downloads are always cancelled.
                 dashboard.CoreWebView2.NavigationStarting += (s, e) => { if (!UrlPolicy.Dashboard(e.Uri)) e.Cancel = true; };
-                dashboard.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.Clipboard || !UrlPolicy.Dashboard(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
+                dashboard.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.ClipboardRead || !UrlPolicy.Dashboard(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
                 dashboard.CoreWebView2.DownloadStarting += (s, e) => e.Cancel = true;
                 dashboard.CoreWebView2.AddHostObjectToScript("tortelin", new HostBridge(this));
                 dashboard.WebMessageReceived += OnUiMessage;
@@ -442,7 +442,7 @@ namespace TORTELIN
             // Popups never open a new window. Allowed URLs are loaded in the same view and
             // everything else is dropped.
             rsi.CoreWebView2.NewWindowRequested += (s, e) => { if (UrlPolicy.App(e.Uri)) rsi.CoreWebView2.Navigate(e.Uri); e.Handled = true; };
-            rsi.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.Clipboard || !UrlPolicy.App(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
+            rsi.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.ClipboardRead || !UrlPolicy.App(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
             rsi.CoreWebView2.DownloadStarting += (s, e) => e.Cancel = true;
             rsi.CoreWebView2.WebMessageReceived += OnRsiMessage;
             rsi.CoreWebView2.Navigate(UpgradeUrl);
