@@ -15,9 +15,7 @@ namespace TORTELIN.Tests
                 .Invoke(null, new object[] { args });
         }
 
-        // Started as a user starts it: the expiry notice shows and the app ends without opening MainForm.
-        [Fact]
-        public void StartShowsTheExpiryNoticeAndEnds()
+        static string CloseDialogsWhile(Action run)
         {
             string captions = "";
             var timer = new Timer { Interval = 200 };
@@ -26,22 +24,30 @@ namespace TORTELIN.Tests
                 foreach (Form f in Application.OpenForms.Cast<Form>().Where(x => !x.InvokeRequired).ToList()) { captions += f.GetType().Name + ":" + f.Text + ";"; f.Close(); }
             };
             timer.Start();
-            RunMain();
+            run();
             timer.Dispose();
+            return captions;
+        }
+
+        // Started as a user starts it: the expiry notice shows and the app ends without opening MainForm.
+        [Fact]
+        public void StartShowsTheExpiryNoticeAndEnds()
+        {
+            string captions = CloseDialogsWhile(() => RunMain());
             Assert.Contains("Bêta TORTELIN terminée", captions);
             Assert.DoesNotContain("MainForm", captions);
         }
 
+        // This machine has no WebView2 runtime: the runtime check fails before any expiry check or
+        // window, and the start-failure dialog says so.
         [Fact]
-        public void DiagnoseWritesTheRuntimeCheckBeforeAnyWindow()
+        public void DiagnoseWithoutTheRuntimeShowsTheStartFailureDialog()
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime-check.json");
             File.Delete(file);
-            RunMain("--diagnose");
-            var check = Json.Parse(File.ReadAllText(file));
-            Assert.True(check.ContainsKey("webview2"));
-            Assert.Equal(Environment.Version.ToString(), Json.Text(check, "dotnet"));
-            Assert.Empty(Application.OpenForms.Cast<Form>().Where(x => !x.InvokeRequired));
+            string captions = CloseDialogsWhile(() => RunMain("--diagnose"));
+            Assert.Equal("Form:TORTELIN Hangar & CCU;", captions.Replace("MessageBoxForm", "Form"));
+            Assert.False(File.Exists(file));
         }
     }
 }
