@@ -212,7 +212,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Cookie
     {
-        internal readonly string Name, Value, Domain;
+        internal readonly string Domain;
+        public string Name { get; }
+        public string Value { get; }
         internal CoreWebView2Cookie(string name, string value, string domain) { Name = name; Value = value; Domain = domain.TrimStart('.'); }
     }
 
