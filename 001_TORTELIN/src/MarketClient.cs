@@ -187,13 +187,15 @@ namespace TORTELIN
                 if (authorization == null && cookies.GetCookies(Store)["Rsi-Token"] != null)
                     authorization = cookies.GetCookies(Store)["Rsi-Token"].Value;
             }
+            byte[] body = Encoding.UTF8.GetBytes(json);
             WebRequest request = GetWebRequest(new Uri(url));
             request.Method = "POST";
             request.ContentType = "application/json";
+            // Set here, as GetWebRequest may carry the length of the client's last upload.
+            request.ContentLength = body.Length;
             if ((token ?? authorization) != null) request.Headers["X-Rsi-Token"] = token ?? authorization;
             using (cancel.Register(request.Abort))
             {
-                byte[] body = Encoding.UTF8.GetBytes(json);
                 using (Stream stream = await request.GetRequestStreamAsync())
                     await stream.WriteAsync(body, 0, body.Length);
                 HttpWebResponse response;
