@@ -71,8 +71,16 @@ else if(command=="TORTELIN_OPEN_UPGRADES"){Process.Start(new ProcessStartInfo(Up
    else if(command=="TORTELIN_SHOW_RSI")await EnsureRsi(true);
    else if(command=="TORTELIN_OPEN_HANGAR")await BeginImport(true);
    else if(command=="TORTELIN_START")await BeginImport(true);
-   else if(command=="TORTELIN_STOP")
-   {
+   else if(command=="TORTELIN_STOP")await StopImport();
+   else throw new Exception("Commande inconnue.");
+   Reply(id,new{ok=true});
+}
+else throw new Exception("Commande inconnue.");
+}
+catch(Exception ex){Reply(id,null,ex.Message);}
+}
+async Task StopImport()
+{
     // The job id is captured before it is cleared, so the scanner for that job can still be
     // aborted after the state is reset.
     string stoppedJob=job;
@@ -81,13 +89,6 @@ else if(command=="TORTELIN_OPEN_UPGRADES"){Process.Start(new ProcessStartInfo(Up
     pending=false;scanning=false;job="";timer.Stop();
     store.Progress("cancelled","Synchronisation arrêtée. Le dernier inventaire complet et les pages déjà reçues restent disponibles.",Pages());Notify(true);
     await AbortScanner(stoppedJob);
-   }
-   else throw new Exception("Commande inconnue.");
-   Reply(id,new{ok=true});
-}
-else throw new Exception("Commande inconnue.");
-}
-catch(Exception ex){Reply(id,null,ex.Message);}
 }
 async Task RefreshCatalog()
 {

@@ -124,10 +124,38 @@ namespace TORTELIN {
         }
     
 
-        // PLACEHOLDER until its issue is resolved.
-        private string AssetBrowserScript(string path, string body = null) { throw new NotImplementedException(); }
-        private Task ApplyScannerResources(bool scanning) { throw new NotImplementedException(); }
-        private Task ensureRunning() { throw new NotImplementedException(); }
-        private Task CloseActiveSession() { throw new NotImplementedException(); }
+        /// <summary>
+        /// A same-origin request to an RSI path, made inside the RSI page so it carries the page's
+        /// own session. The script answers one object: the account channel, status and handle,
+        /// the answer's data, or an error.
+        /// </summary>
+        private string AssetBrowserScript(string path, string body = null) {
+            return File.ReadAllText(Path.Combine(assets, "rsi-request.js"), Encoding.UTF8).Replace("__TORTELIN_PATH__", Json.Encode(path)).Replace("__TORTELIN_BODY__", Json.Encode(body ?? "{}"));
+        }
+        /// <summary>
+        /// core.js is the set every RSI page gets; desktop-scanner.js is added on top of it during a
+        /// scan.
+        /// </summary>
+        private async Task ApplyScannerResources(bool scanning) {
+            if (rsi == null || rsi.CoreWebView2 == null) return;
+            await rsi.CoreWebView2.ExecuteScriptAsync(File.ReadAllText(Path.Combine(assets, scanning ? "desktop-scanner.js" : "core.js"), Encoding.UTF8));
+        }
+        /// <summary>
+        /// A reload drops the page's scanner, so when the page reports no scan the current job is
+        /// started again in it.
+        /// </summary>
+        private async Task ensureRunning() {
+            if (await rsi.CoreWebView2.ExecuteScriptAsync("!!window.__tortelinStatus") == "true") return;
+            await ApplyScannerResources(false);
+            await ApplyScannerResources(true);
+            if (await rsi.CoreWebView2.ExecuteScriptAsync("window.TORTELINDesktopScan(" + Json.Encode(job) + ")") != "true") throw new Exception("Le lecteur du hangar n’a pas démarré. Ouvre RSI et réessaie.");
+        }
+        /// <summary>
+        /// Runs once the blank page has loaded, so no RSI page is left to set the session again.
+        /// </summary>
+        private Task CloseActiveSession() {
+            rsi.CoreWebView2.CookieManager.DeleteAllCookies();
+            return Task.CompletedTask;
+        }
 }
 }

@@ -620,7 +620,8 @@ namespace TORTELIN
             if (pending || scanning)
                 return;
             pending = true;
-            if (rsi == null || rsi.CoreWebView2 == null)
+            // Away from the hangar no probe can move the import on, so it is opened there.
+            if (rsi == null || rsi.CoreWebView2 == null || !UrlPolicy.Hangar(rsi.CoreWebView2.Source))
             {
                 await BeginImport(true);
                 return;
@@ -846,7 +847,12 @@ namespace TORTELIN
                     Notify(true);
                 }
                 else if (pending && job.Length > 0)
+                {
+                    // Evaluate takes the probing over; left set, its guard would refuse every
+                    // later pass of this job once a pass found the hangar not ready.
+                    probing = false;
                     await Evaluate();
+                }
                 else if (pending || (sameAccount && !store.HasInventory))
                 {
                     await BeginImport(false);
@@ -916,6 +922,13 @@ namespace TORTELIN
 
         private async Task LogoutRsi()
         {
+            // Only a hangar page can call RSI's logout. Elsewhere, or with no RSI window yet, the
+            // session is ended by clearing the RSI profile instead (EnableRsi).
+            if (!loggingOut && (rsi == null || rsi.CoreWebView2 == null || !UrlPolicy.Hangar(rsi.CoreWebView2.Source)))
+            {
+                await EnableRsi();
+                return;
+            }
             if (loggingOut || rsi == null || rsi.CoreWebView2 == null || !UrlPolicy.Hangar(rsi.CoreWebView2.Source))
                 return;
             // Logging out during a scan is refused because the scanner depends on the session.
