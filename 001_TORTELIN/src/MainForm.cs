@@ -946,6 +946,8 @@ namespace TORTELIN
                 // navigates away.
                 await Task.Delay(800);
                 store.State["rsiLoggedOut"] = true;
+                // ApplyAccount ignores accounts read while logging out; this one is the logout's own.
+                loggingOut = false;
                 ApplyAccount(new Dictionary<string, object> { { "status", "disconnected" }, { "handle", "" } });
                 Notify(true);
                 probingJob = "";
