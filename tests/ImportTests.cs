@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.StandIn;
+using Xunit;
+
+namespace TORTELIN.Tests
+{
+    // The hangar import and the RSI account (JOBS 4 and 5), behind the expiry check: MainForm is made
+    // directly, the RSI pages are played through the stand-in's hook, and the ship matrix that
+    // MainForm loads at start is served by a loopback listener.
+    public class ImportTests
+    {
+        const string Pilot = "{\"channel\":\"TORTELIN_ACCOUNT\",\"status\":\"connected\",\"handle\":\"Pilot\"}";
+
+        static ImportTests()
+        {
+            var listener = new HttpListener();
+            int port = 0;
+            for (int tries = 0; port == 0; tries++)
+            {
+                port = new Random().Next(20000, 60000);
+                try { listener.Prefixes.Add("http://127.0.0.1:" + port + "/"); listener.Start(); }
+                catch when (tries < 5) { listener = new HttpListener(); port = 0; }
+            }
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    var context = listener.GetContext();
+                    byte[] body = Encoding.UTF8.GetBytes("{\"data\":[{\"id\":\"1\",\"name\":\"Aurora MR\"}]}");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            WebRequest.RegisterPrefix("https://robertsspaceindustries.com/ship-matrix/", new Loopback(port));
+        }
+
+        sealed class Loopback : IWebRequestCreate
+        {
+            readonly int port;
+            public Loopback(int port) { this.port = port; }
+            public WebRequest Create(Uri uri) => WebRequest.Create("http://127.0.0.1:" + port + uri.PathAndQuery);
+        }
+
+        static object Field(MainForm form, string name) =>
+            typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+        static void Call(MainForm form, string name)
+        {
+            var task = (Task)typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            Assert.True(Ui.PumpUntil(() => task.IsCompleted, 5000));
+            task.GetAwaiter().GetResult();
+        }
+
+        static StateStore Store(MainForm form) => (StateStore)Field(form, "store");
+
+        static string Phase(MainForm form) => Json.Text(Json.Get(Store(form).State, "progress"), "phase");
+
+        static CoreWebView2 Rsi() => PageHook.Created.Last(core => PageHook.UserDataFolder(core).Contains("WebView2RSI"));
+
+        // The page's answers: the account (both account scripts carry its channel), the hangar list
+        // (not yet there the first time it is asked), the scanner started.
+        static void PlayPages(string account)
+        {
+            int asked = 0;
+            PageHook.Script = (core, script) =>
+                Regex.IsMatch(script, "TORTELINDesktopScan\\(\"\\w+\"\\);$") ? "true"
+                : script.Contains("querySelector('.list-items')") ? (asked++ == 0 ? "false" : "true")
+                : script.Contains("TORTELIN_ACCOUNT") ? account : null;
+        }
+
+        // The dashboard's `start`; answers the job id the scanner was started with, or null.
+        static string Start(MainForm form, string account)
+        {
+            PlayPages(account);
+            var reply = Ui.Ask(Ui.Dashboard(), "{\"id\":\"s\",\"method\":\"start\"}");
+            Assert.Null(reply["error"]);
+            string job = null;
+            Ui.PumpUntil(() => (job = PageHook.Scripts(Rsi()).Select(s => Regex.Match(s, "TORTELINDesktopScan\\(\"(\\w+)\"\\);$").Groups[1].Value).LastOrDefault(j => j.Length > 0)) != null || Phase(form) == "error", 8000);
+            return job;
+        }
+
+        static string Pledge(string id) => "{\"id\":\"" + id + "\",\"title\":\"Pledge " + id + "\",\"ships\":[{\"name\":\"Aurora MR\"}],\"upgrades\":[],\"warnings\":[]}";
+
+        static void Scan(string job, string type, string pledges, int pages) =>
+            PageHook.PostFromPage(Rsi(), "{\"channel\":\"TORTELIN_SCAN\",\"jobId\":\"" + job + "\",\"type\":\"" + type + "\",\"message\":\"" + type + " " + pages +
+                "\",\"snapshot\":{\"schema\":\"tortelin.hangar\",\"schemaVersion\":1,\"pledges\":[" + pledges + "],\"ships\":[],\"upgrades\":[],\"pages\":" + pages + "}}");
+
+        [Fact]
+        public void StartImportsTheHangar() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            string job = Start(form, Pilot);
+            Assert.NotNull(job);
+            Assert.Equal("https://robertsspaceindustries.com/account/pledges", Rsi().Source);
+            Assert.Equal("running", Phase(form));
+            int notices = PageHook.Posted(Ui.Dashboard()).Count(m => m.Contains("stateChanged"));
+            Scan(job, "progress", Pledge("A"), 1);
+            Scan(job, "progress", Pledge("A") + "," + Pledge("B"), 2);
+            Scan(job, "complete", Pledge("A") + "," + Pledge("B"), 2);
+            Assert.True(Ui.PumpUntil(() => Phase(form) == "complete", 3000));
+            Assert.True(PageHook.Posted(Ui.Dashboard()).Count(m => m.Contains("stateChanged")) >= notices + 3);
+            var saved = new StateStore(Ui.Data).State;
+            Assert.Equal("complete", Json.Text(Json.Get(saved, "progress"), "phase"));
+            Assert.Equal("2", Json.Text(Json.Get(saved, "progress"), "pages"));
+            Assert.Contains("Pledge A", Json.Encode(saved));
+            Assert.Contains("Pledge B", Json.Encode(saved));
+        });
+
+        [Fact]
+        public void MessageOfAnotherJobIsIgnored() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            Start(form, Pilot);
+            Scan("another", "complete", Pledge("X"), 1);
+            Ui.Pump(300);
+            Assert.Equal("running", Phase(form));
+            Assert.DoesNotContain("Pledge X", Json.Encode(Store(form).State));
+        });
+
+        [Fact]
+        public void StopCancelsTheScanAndItsLaterMessages() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            string job = Start(form, Pilot);
+            Call(form, "StopImport");
+            Assert.Equal("cancelled", Phase(form));
+            Assert.Contains(PageHook.Scripts(Rsi()), s => s.Contains("__tortelinAbortScan(\"" + job + "\")"));
+            Scan(job, "complete", Pledge("A"), 1);
+            Ui.Pump(300);
+            Assert.Equal("cancelled", Phase(form));
+        });
+
+        [Fact]
+        public void AnotherAccountThanTheSavedOneIsNotScanned() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            Store(form).State["account"] = new Dictionary<string, object> { { "handle", "Owner" } };
+            Assert.Null(Start(form, Pilot));
+            Assert.Equal("error", Phase(form));
+            Assert.Contains("Owner", Json.Text(Json.Get(Store(form).State, "progress"), "message"));
+        });
+
+        [Fact]
+        public void LogoutOnTheHangarCallsRsiLogout() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            string job = Start(form, Pilot);
+            Scan(job, "complete", Pledge("A"), 1);
+            Assert.True(Ui.PumpUntil(() => Phase(form) == "complete", 3000));
+            Assert.Equal("connected", Field(form, "connectionStatus"));
+            Call(form, "LogoutRsi");
+            Assert.Contains(PageHook.Scripts(Rsi()), s => s.Contains("(\"logout\", \"{}\")"));
+            Assert.Equal("disconnected", Field(form, "connectionStatus"));
+            Assert.True((bool)Store(form).State["rsiLoggedOut"]);
+            Assert.True(Ui.PumpUntil(() => Rsi().Source.Contains("ship-upgrade"), 3000));
+            Ui.Ask(Ui.Dashboard(), "{\"id\":\"again\",\"method\":\"start\"}");
+            Assert.True(Ui.PumpUntil(() => Rsi().Source.EndsWith("/account/pledges"), 3000));
+        });
+
+        [Fact]
+        public void LogoutAwayFromTheHangarClearsTheRsiProfile() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            Ui.Dashboard();
+            PageHook.CoreCreated += (core, folder) => { if (folder.Contains("WebView2RSI")) PageHook.SetCookie(core, "https://robertsspaceindustries.com/", "Rsi-Token", "t"); };
+            Call(form, "LogoutRsi");
+            Assert.Null(Field(form, "rsi"));
+            Assert.True((bool)Store(form).State["rsiLoggedOut"]);
+            Assert.Equal("idle", Phase(form));
+        });
+
+        [Fact]
+        public void SilentScannerEndsInTheTimeoutMessage() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            Start(form, Pilot);
+            typeof(MainForm).GetField("importLastMessageUtc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, DateTime.UtcNow.AddSeconds(-76));
+            Assert.True(Ui.PumpUntil(() => Phase(form) == "error", 3000));
+            Assert.Contains("75 secondes", Json.Text(Json.Get(Store(form).State, "progress"), "message"));
+        });
+    }
+}
