@@ -76,7 +76,7 @@ public sealed partial class MainForm : Form {
    if(ccu is Dictionary<string,object> failed2 && failed2.ContainsKey("error"))return failed2;
    }
   var resources=new List<object>();
-  void add(object response){var r=(Json.Get(Json.Get(Json.Get(response,"data"),"store"),"resources") as List<object>); if(r!=null)foreach(var x in r) resources.Add(x);}
+  void add(object response){var r=(Json.Get(Json.Get(Json.Get(response,"data"),"store"),"resources") as object[]); if(r!=null)foreach(var x in r) resources.Add(x);}
   add(ship);add(ccu);
   var offers=new List<Dictionary<string,object>>();
   foreach(var v in resources){var v2=(Dictionary<string,object>)v;

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 
 namespace TORTELIN
 {
@@ -8,21 +11,150 @@ namespace TORTELIN
     /// </summary>
     public sealed class StateStore
     {
-        public StateStore(string folder) { State = new Dictionary<string, object>(); }
+        private readonly string folder;
+        private readonly string path;
+
+        public StateStore(string folder)
+        {
+            this.folder = folder;
+            path = Path.Combine(folder, "state.json");
+            State = File.Exists(path) ? Json.Parse(File.ReadAllText(path)) : new Dictionary<string, object>();
+        }
+
         public Dictionary<string, object> State { get; private set; }
-        public bool HasInventory { get { throw new NotImplementedException(); } }
-        public bool Forced { get { throw new NotImplementedException(); } }
-        public bool CatalogAccepted { get { throw new NotImplementedException(); } }
-        public void Progress(string phase, string message, int pages) { throw new NotImplementedException(); }
-        public void Save() { throw new NotImplementedException(); }
-        public void SetProbe(bool loggedIn, bool hangarReady) { throw new NotImplementedException(); }
-        public void ApplySnapshot(object snapshot, bool complete) { throw new NotImplementedException(); }
-        public bool ShouldRefreshCatalog(DateTime utcNow) { throw new NotImplementedException(); }
-        public bool AdoptGoodCatalog(object catalog, string source) { throw new NotImplementedException(); }
-        public void MergeLocal(Dictionary<string, object> values) { throw new NotImplementedException(); }
-        public void DeleteProfile() { throw new NotImplementedException(); }
-        public object ImportSnapshot() { throw new NotImplementedException(); }
-        public object ImportCatalog() { throw new NotImplementedException(); }
-        public static object Clone(Dictionary<string, object> value) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// True once a complete snapshot has been saved.
+        /// </summary>
+        public bool HasInventory { get { return Json.Get(State, "inventory") != null; } }
+
+        /// <summary>
+        /// A full import was asked for (forceImport, set by the dashboard), even when the same
+        /// account already has an inventory.
+        /// </summary>
+        public bool Forced { get { return Json.Get(State, "forceImport") is bool && (bool)Json.Get(State, "forceImport"); } }
+
+        public bool CatalogAccepted { get { return Json.Get(State, "catalog") != null; } }
+
+        public void Progress(string phase, string message, int pages)
+        {
+            State["progress"] = new Dictionary<string, object> { { "phase", phase }, { "message", message }, { "pages", pages } };
+        }
+
+        public void Save()
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(path, Json.Encode(State));
+        }
+
+        public void SetProbe(bool loggedIn, bool hangarReady)
+        {
+            State["probe"] = new Dictionary<string, object> { { "loggedIn", loggedIn }, { "hangarReady", hangarReady } };
+        }
+
+        /// <summary>
+        /// Only a complete snapshot replaces the saved inventory. A partial one is kept apart as
+        /// the pages received so far.
+        /// </summary>
+        public void ApplySnapshot(object snapshot, bool complete)
+        {
+            Json.ValidateSnapshot(snapshot);
+            if (complete)
+            {
+                State["inventory"] = snapshot;
+                State.Remove("partialInventory");
+            }
+            else State["partialInventory"] = snapshot;
+        }
+
+        /// <summary>
+        /// The catalog is refreshed when it is missing, has no readable fetch time or is older
+        /// than 24 hours.
+        /// </summary>
+        public bool ShouldRefreshCatalog(DateTime utcNow)
+        {
+            DateTime fetched;
+            return !DateTime.TryParse(Json.Text(Json.Get(State, "catalog"), "fetchedAt"), out fetched) ||
+                (utcNow - fetched.ToUniversalTime()).TotalHours >= 24;
+        }
+
+        /// <summary>
+        /// A catalog with no named model is refused and the saved one is kept. Every caller passes
+        /// a null source.
+        /// </summary>
+        public bool AdoptGoodCatalog(object catalog, string source)
+        {
+            var models = Json.Array(Json.Get(catalog, "models"));
+            if (models == null || !models.Any(model => Json.Text(model, "name").Length > 0))
+                return false;
+            State["catalog"] = catalog;
+            return true;
+        }
+
+        /// <summary>
+        /// The values are checked together with the saved state they join; nothing is merged
+        /// when the check fails.
+        /// </summary>
+        public void MergeLocal(Dictionary<string, object> values)
+        {
+            var merged = new Dictionary<string, object>(State);
+            foreach (var pair in values) merged[pair.Key] = pair.Value;
+            if (Json.Get(merged, "plans") != null) Json.ValidatePlans(Json.Get(merged, "plans"));
+            Json.ValidateKeptShips(Json.Get(merged, "keptShips"), Json.Get(merged, "plans"));
+            Json.ValidateSnapshot(Json.Get(merged, "inventory"));
+            State = merged;
+        }
+
+        public void DeleteProfile()
+        {
+            State.Remove("profile");
+            Save();
+        }
+
+        public object ImportSnapshot()
+        {
+            string file = PickFile("Inventaire TORTELIN (*.json)|*.json");
+            return file == null ? null : ImportSnapshotFile(file);
+        }
+
+        public object ImportCatalog()
+        {
+            string file = PickFile("Catalogue TORTELIN (*.json)|*.json");
+            return file == null ? null : ImportCatalogFile(file);
+        }
+
+        public static Dictionary<string, object> Clone(Dictionary<string, object> value)
+        {
+            return Json.Parse(Json.Encode(value));
+        }
+
+        private static string PickFile(string filter)
+        {
+            using (OpenFileDialog dialog = new OpenFileDialog())
+            {
+                dialog.Filter = filter;
+                return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : null;
+            }
+        }
+
+        /// <summary>
+        /// A file that fails the snapshot check changes nothing.
+        /// </summary>
+        private object ImportSnapshotFile(string file)
+        {
+            var snapshot = Json.Parse(File.ReadAllText(file));
+            Json.ValidateSnapshot(snapshot);
+            State["inventory"] = snapshot;
+            Save();
+            return State;
+        }
+
+        private object ImportCatalogFile(string file)
+        {
+            if (!AdoptGoodCatalog(Json.Parse(File.ReadAllText(file)), null))
+                throw new Exception("Catalogue non reconnu : aucun modèle nommé.");
+            Save();
+            return State;
+        }
     }
 }

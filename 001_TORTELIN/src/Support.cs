@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -44,13 +46,25 @@ namespace TORTELIN
             MaxJsonLength = 32 * 1024 * 1024,
             RecursionLimit = 120
         };
+        /// <summary>
+        /// Any other object (such as an anonymous result) is read as its JSON form. Strings,
+        /// values and lists give null.
+        /// </summary>
         public static Dictionary<string, object> Map(object value)
         {
-            return value as Dictionary<string, object>;
+            if (value == null || value is Dictionary<string, object> || value is string || value is ValueType || value is IEnumerable)
+                return value as Dictionary<string, object>;
+            return Parse(Encode(value));
         }
+        /// <summary>
+        /// A dotted key such as "progress.phase" is read level by level when no key has that
+        /// literal name.
+        /// </summary>
         public static object Get(object value, string key)
         {
             var map = Map(value);
+            if (map != null && !map.ContainsKey(key) && key.IndexOf('.') > 0)
+                return Get(Get(map, key.Substring(0, key.IndexOf('.'))), key.Substring(key.IndexOf('.') + 1));
             return map != null && map.ContainsKey(key) ? map[key] : null;
         }
         public static string Text(object value, string key)
@@ -67,11 +81,39 @@ namespace TORTELIN
             return result;
         }
         public static string Encode(object value) { return Codec.Serialize(value); }
-        public static string String(string value) { throw new NotImplementedException(); }
-        public static bool Truthy(object value, string key) { throw new NotImplementedException(); }
-        public static object ParseLoose(string value) { throw new NotImplementedException(); }
-        public static List<Dictionary<string, object>> ListDict(object value) { throw new NotImplementedException(); }
-        public static object Get(object value, int index) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The value as a quoted JavaScript string literal.
+        /// </summary>
+        public static string String(string value) { return Encode(value); }
+        /// <summary>
+        /// As in JavaScript: missing, null, false, "" and 0 are false.
+        /// </summary>
+        public static bool Truthy(object value, string key)
+        {
+            var item = Get(value, key);
+            return item is bool ? (bool)item : item is string ? ((string)item).Length > 0 : item is IConvertible ? Convert.ToDecimal(item) != 0 : item != null;
+        }
+        /// <summary>
+        /// Unlike Parse, any JSON value is accepted at the top level; a top-level array is given
+        /// as a List of its items.
+        /// </summary>
+        public static object ParseLoose(string value)
+        {
+            var result = Codec.DeserializeObject(value);
+            return result is object[] ? new List<object>((object[])result) : result;
+        }
+        public static List<Dictionary<string, object>> ListDict(object value)
+        {
+            return ((IEnumerable)value).Cast<object>().Select(Map).ToList();
+        }
+        /// <summary>
+        /// The item at that index of an array or list, or null.
+        /// </summary>
+        public static object Get(object value, int index)
+        {
+            var list = value as IList;
+            return list != null && index < list.Count ? list[index] : null;
+        }
         public static long Now()
         {
             // Milliseconds since the Unix epoch in UTC, for example 1 second after the epoch gives
