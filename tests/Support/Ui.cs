@@ -56,6 +56,7 @@ namespace TORTELIN.Tests
                 Directory.CreateDirectory(Home);
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
                 PageHook.Reset();
+                RsiSite.Reset();
                 try { body(); }
                 catch (Exception ex) { failure = ex; }
                 finally
