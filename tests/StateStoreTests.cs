@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using Microsoft.Web.WebView2.StandIn;
 using Xunit;
 
 namespace TORTELIN.Tests
@@ -17,36 +18,82 @@ namespace TORTELIN.Tests
         static object Snapshot(string schema, string pledges, string plans) =>
             Json.Parse(("{'schema':'" + schema + "','schemaVersion':1,'ships':[],'upgrades':[],'pledges':[" + pledges + "],'plans':[" + plans + "]}").Replace('\'', '"'));
 
-        static string Folder() => Path.Combine(Path.GetTempPath(), "tortelin-state-" + Guid.NewGuid().ToString("N"));
+        static StateStore Store(MainForm form) =>
+            (StateStore)typeof(MainForm).GetField("store", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
-        static object Call(StateStore store, string name, params object[] args) =>
-            typeof(StateStore).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(store, args);
+        // The step after the OpenFileDialog (Mono's dialog can't be driven from a test).
+        static object Import(StateStore store, string step, string file) =>
+            typeof(StateStore).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(store, new object[] { file });
 
+        static string Saved => File.ReadAllText(Path.Combine(Ui.Data, "state.json"));
+
+        // state.json is loaded at start; deleteProfile removes the profile and saves; a restarted
+        // window answers `state` with what was saved.
         [Fact]
-        public void StateSurvivesARestartAndDottedKeysReadIt()
+        public void DeleteProfileIsSavedAndStateSurvivesARestart() => Ui.Run(() =>
         {
-            string folder = Folder();
-            var store = new StateStore(folder);
-            store.Progress("complete", "ok", 3);
-            store.ApplySnapshot(Snapshot("tortelin.hangar", Pledge, Plan("p1", Step, 1)), true);
-            store.Save();
-            var reloaded = new StateStore(folder);
-            Assert.True(reloaded.HasInventory);
-            Assert.Equal("complete", Json.Get(reloaded.State, "progress.phase"));
-            Assert.Equal("Aurora", Json.Text(Json.Get(Json.Get(reloaded.State, "inventory.pledges"), 0), "title"));
-        }
+            var seed = new StateStore(Ui.Data);
+            seed.MergeLocal(Json.Parse("{\"profile\":{\"email\":\"a@b.c\"}}"));
+            seed.ApplySnapshot(Snapshot("tortelin.hangar", Pledge, ""), true);
+            seed.Save();
+            var first = Ui.ShowMainForm();
+            Assert.Equal(true, Json.Get(Ui.Ask(Ui.Dashboard(), "{\"id\":\"d\",\"method\":\"deleteProfile\"}"), "result.ok"));
+            Assert.DoesNotContain("a@b.c", Saved);
+            first.Close();
+            Ui.ShowMainForm();
+            var reply = Ui.Ask(Ui.Dashboard(), "{\"id\":\"s\",\"method\":\"state\"}");
+            Assert.Equal("Aurora", Json.Text(Json.Get(Json.Get(reply, "result.pledges"), 0), "title"));
+            Assert.Null(Json.Get(reply, "result.profile"));
+        });
+
+        // saveState: Receive refuses every message after the beta's end (so its refusal during a
+        // sync can't be reached); this runs what it calls: MergeLocal, then Notify(true).
+        [Fact]
+        public void SaveStateMergesCheckedValuesOnly() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            var dashboard = Ui.Dashboard();
+            var store = Store(form);
+            var values = Json.Parse(("{'plans':[" + Plan("p1", "", 0) + "," + Plan("p2", "", 0) + "],'profile':{'email':'a@b.c'}}").Replace('\'', '"'));
+            Assert.ThrowsAny<Exception>(() => store.MergeLocal(values));
+            Assert.Null(Json.Get(store.State, "profile.email"));
+            values.Remove("plans");
+            store.MergeLocal(values);
+            typeof(MainForm).GetMethod("Notify", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(bool) }, null).Invoke(form, new object[] { true });
+            Assert.Contains("a@b.c", Saved);
+            Assert.Contains(PageHook.Posted(dashboard), m => m.Contains("stateChanged"));
+        });
+
+        // A catalog.json left in Data is adopted at start and deleted only when accepted; a catalog
+        // with no named model is refused, also by importCatalog.
+        [Theory]
+        [InlineData("{\"ships\":[{\"name\":\"Aurora MR\"}]}", true)]
+        [InlineData("{\"ships\":[{\"id\":\"1\"}]}", false)]
+        public void CatalogWithoutANamedModelIsRefused(string catalog, bool accepted) => Ui.Run(() =>
+        {
+            Directory.CreateDirectory(Ui.Data);
+            File.WriteAllText(Path.Combine(Ui.Data, "catalog.json"), catalog);
+            File.WriteAllText(Path.Combine(Ui.Home, "import.json"), catalog);
+            var form = Ui.ShowMainForm();
+            Ui.Dashboard();
+            Assert.Equal(accepted, !File.Exists(Path.Combine(Ui.Data, "catalog.json")));
+            var store = Store(form);
+            store.State.Remove("catalog");
+            Assert.Equal(accepted, Record.Exception(() => Import(store, "ImportCatalogFile", Path.Combine(Ui.Home, "import.json"))) == null);
+            Assert.Equal(accepted, store.CatalogAccepted);
+        });
 
         [Fact]
         public void OnlyACompleteSnapshotReplacesTheInventory()
         {
-            var store = new StateStore(Folder());
+            var store = new StateStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
             store.ApplySnapshot(Snapshot("tortelin.hangar", "", ""), false);
             Assert.False(store.HasInventory);
             Assert.NotNull(Json.Get(store.State, "partialInventory"));
         }
 
-        // The snapshot and plan rules, through ApplySnapshot and the import step after the dialog
-        // (Mono's OpenFileDialog can't be driven): a refused snapshot changes nothing.
+        // The snapshot and plan rules, through a scan's ApplySnapshot and importSnapshot's step after
+        // the dialog: a refused snapshot changes nothing.
         [Theory]
         [InlineData("tortelin.hangar", Pledge, "", true)]
         [InlineData("tortelin.hangar", Pledge + "," + Pledge, "", false)]
@@ -57,39 +104,15 @@ namespace TORTELIN.Tests
         {
             plans = plans == "GAP" ? Plan("p1", Gap, 1) : plans.Replace("P1", Plan("p1", Step, 0)).Replace("P2", Plan("p2", "", 0));
             object snapshot = Snapshot(schema, pledges, plans);
-            var store = new StateStore(Folder());
-            var error = Record.Exception(() => store.ApplySnapshot(snapshot, true));
-            Assert.Equal(accepted, error == null && store.HasInventory);
-            string folder = Folder();
+            string folder = Path.Combine(Path.GetTempPath(), "tortelin-state-" + Guid.NewGuid().ToString("N"));
+            var store = new StateStore(folder);
+            Assert.Equal(accepted, Record.Exception(() => store.ApplySnapshot(snapshot, true)) == null && store.HasInventory);
             Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, "export.json");
-            File.WriteAllText(file, Json.Encode(snapshot));
+            File.WriteAllText(Path.Combine(folder, "export.json"), Json.Encode(snapshot));
             store = new StateStore(folder);
-            error = Record.Exception(() => Call(store, "ImportSnapshotFile", file));
-            Assert.Equal(accepted, error == null);
+            Assert.Equal(accepted, Record.Exception(() => Import(store, "ImportSnapshotFile", Path.Combine(folder, "export.json"))) == null);
             Assert.Equal(accepted, File.Exists(Path.Combine(folder, "state.json")) && new StateStore(folder).HasInventory);
-        }
-
-        [Theory]
-        [InlineData("{\"models\":[{\"name\":\"Aurora MR\"}]}", true)]
-        [InlineData("{\"models\":[{\"id\":\"1\"}]}", false)]
-        public void CatalogWithoutANamedModelIsRefused(string catalog, bool adopted)
-        {
-            var store = new StateStore(Folder());
-            Assert.Equal(adopted, store.AdoptGoodCatalog(Json.Parse(catalog), null));
-            Assert.Equal(adopted, store.CatalogAccepted);
-        }
-
-        [Fact]
-        public void MergeLocalRefusesAShipReservedTwiceAndKeepsTheState()
-        {
-            var store = new StateStore(Folder());
-            var values = Json.Parse(("{'plans':[" + Plan("p1", "", 0) + "," + Plan("p2", "", 0) + "],'profile':{'email':'a@b.c'}}").Replace('\'', '"'));
-            Assert.ThrowsAny<Exception>(() => store.MergeLocal(values));
-            Assert.Null(Json.Get(store.State, "profile.email"));
-            values.Remove("plans");
-            store.MergeLocal(values);
-            Assert.Equal("a@b.c", Json.Get(store.State, "profile.email"));
+            Directory.Delete(folder, true);
         }
     }
 }

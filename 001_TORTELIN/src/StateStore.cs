@@ -24,9 +24,10 @@ namespace TORTELIN
         public Dictionary<string, object> State { get; private set; }
 
         /// <summary>
-        /// True once a complete snapshot has been saved.
+        /// True once a complete snapshot has been saved: its pledges, ships and upgrades are kept at
+        /// the top of the state, beside the plans, as the export format has them.
         /// </summary>
-        public bool HasInventory { get { return Json.Get(State, "inventory") != null; } }
+        public bool HasInventory { get { return Json.Array(Json.Get(State, "pledges")) != null; } }
 
         /// <summary>
         /// A full import was asked for (forceImport, set by the dashboard), even when the same
@@ -61,7 +62,7 @@ namespace TORTELIN
             Json.ValidateSnapshot(snapshot);
             if (complete)
             {
-                State["inventory"] = snapshot;
+                foreach (var pair in Json.Map(snapshot)) State[pair.Key] = pair.Value;
                 State.Remove("partialInventory");
             }
             else State["partialInventory"] = snapshot;
@@ -79,12 +80,12 @@ namespace TORTELIN
         }
 
         /// <summary>
-        /// A catalog with no named model is refused and the saved one is kept. Every caller passes
-        /// a null source.
+        /// A catalog with no named model in its ships (the list its readers read) is refused and the
+        /// saved one is kept. Every caller passes a null source.
         /// </summary>
         public bool AdoptGoodCatalog(object catalog, string source)
         {
-            var models = Json.Array(Json.Get(catalog, "models"));
+            var models = Json.Array(Json.Get(catalog, "ships"));
             if (models == null || !models.Any(model => Json.Text(model, "name").Length > 0))
                 return false;
             State["catalog"] = catalog;
@@ -92,16 +93,19 @@ namespace TORTELIN
         }
 
         /// <summary>
-        /// The values are checked together with the saved state they join; nothing is merged
-        /// when the check fails.
+        /// The values are checked together with the saved state they join: as a snapshot once it
+        /// has one, before that its plans and kept ships. Nothing is merged when the check fails.
         /// </summary>
         public void MergeLocal(Dictionary<string, object> values)
         {
             var merged = new Dictionary<string, object>(State);
             foreach (var pair in values) merged[pair.Key] = pair.Value;
-            if (Json.Get(merged, "plans") != null) Json.ValidatePlans(Json.Get(merged, "plans"));
-            Json.ValidateKeptShips(Json.Get(merged, "keptShips"), Json.Get(merged, "plans"));
-            Json.ValidateSnapshot(Json.Get(merged, "inventory"));
+            if (Json.Get(merged, "schema") != null) Json.ValidateSnapshot(merged);
+            else
+            {
+                if (Json.Get(merged, "plans") != null) Json.ValidatePlans(Json.Get(merged, "plans"));
+                Json.ValidateKeptShips(Json.Get(merged, "keptShips"), Json.Get(merged, "plans"));
+            }
             State = merged;
         }
 
@@ -142,9 +146,7 @@ namespace TORTELIN
         /// </summary>
         private object ImportSnapshotFile(string file)
         {
-            var snapshot = Json.Parse(File.ReadAllText(file));
-            Json.ValidateSnapshot(snapshot);
-            State["inventory"] = snapshot;
+            ApplySnapshot(Json.Parse(File.ReadAllText(file)), true);
             Save();
             return State;
         }
