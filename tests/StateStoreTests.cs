@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Microsoft.Web.WebView2.StandIn;
 using Xunit;
@@ -40,7 +41,9 @@ namespace TORTELIN.Tests
             Assert.Equal(true, Json.Get(Ui.Ask(Ui.Dashboard(), "{\"id\":\"d\",\"method\":\"deleteProfile\"}"), "result.ok"));
             Assert.DoesNotContain("a@b.c", Saved);
             first.Close();
+            int opened = PageHook.Created.Count;
             Ui.ShowMainForm();
+            Ui.PumpUntil(() => PageHook.Created.Skip(opened).Any(c => c.Source.StartsWith(Ui.DashboardPrefix)), 5000);
             var reply = Ui.Ask(Ui.Dashboard(), "{\"id\":\"s\",\"method\":\"state\"}");
             Assert.Equal("Aurora", Json.Text(Json.Get(Json.Get(reply, "result.pledges"), 0), "title"));
             Assert.Null(Json.Get(reply, "result.profile"));
