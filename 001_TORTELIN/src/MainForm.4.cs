@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
@@ -40,7 +42,7 @@ else if(type=="saveState")
   store.MergeLocal(Json.Map(Json.Get(message,"values")));Notify(true);Reply(id,new{ok=true});
  }
  else if(type=="playerProfile")Reply(id,await GetPlayerProfile());
- else if(type=="posterImage")Reply(id,await PosterAssets.Load(assets,data,Json.Text(message,"modelId"),Json.Text(message,"view")));
+ else if(type=="posterImage")Reply(id,await PosterAssets.Load(Json.Get(store.State,"catalog"),data,Json.Text(message,"modelId"),Json.Text(message,"view")));
 else if(type=="export"){Export(message);Reply(id,new{ok=true});}
  else if(type=="command")
 {
@@ -119,7 +121,7 @@ foreach(var item in rows)
  models.Add(new{id=Json.Text(item,"id"),name=name,src=small,srcLarge=large,manufacturer=Json.Text(Json.Get(item,"manufacturer"),"name"),manufacturerCode=Json.Text(Json.Get(item,"manufacturer"),"code")});
 }
 if(models.Count==0)throw new Exception("Le catalogue RSI ne contient aucun modèle reconnu.");
-store.State["catalog"]=new{source="https://robertsspaceindustries.com/ship-matrix/index",fetchedAt=DateTime.UtcNow.ToString("o"),models=models};Notify(true);
+store.State["catalog"]=Json.Parse(Json.Encode(new{source="https://robertsspaceindustries.com/ship-matrix/index",fetchedAt=DateTime.UtcNow.ToString("o"),ships=models}));Notify(true);
 }
 }
 async Task<object> GetPlayerProfile()
@@ -155,9 +157,44 @@ throw;
 }
 }
 
-        // PLACEHOLDER until its issue is resolved.
-        private Task<object> CaptureScreenshot() { throw new NotImplementedException(); }
-        private void ViewScreenshot(string dataUrl) { throw new NotImplementedException(); }
-        private object DeleteScreenshot(string dataUrl) { throw new NotImplementedException(); }
+// The main window is copied from the screen, so the browser views are in the picture. The PNG is
+// kept in Data/screenshots under the hash of its bytes and sent to the dashboard as a data URL.
+Task<object> CaptureScreenshot()
+{
+using(var bitmap=new Bitmap(ClientSize.Width,ClientSize.Height))
+using(var graphics=Graphics.FromImage(bitmap))
+using(var memory=new MemoryStream())
+{
+ graphics.CopyFromScreen(PointToScreen(Point.Empty),Point.Empty,ClientSize);
+ bitmap.Save(memory,System.Drawing.Imaging.ImageFormat.Png);
+ byte[] png=memory.ToArray();
+ Directory.CreateDirectory(Path.Combine(data,"screenshots"));
+ File.WriteAllBytes(ScreenshotFile(png),png);
+ return Task.FromResult<object>(new{dataUrl="data:image/png;base64,"+Convert.ToBase64String(png)});
+}
+}
+void ViewScreenshot(string dataUrl)
+{
+var view=new Form{Text="Capture TORTELIN",Width=1100,Height=760,StartPosition=FormStartPosition.CenterParent};
+var picture=new PictureBox{Dock=DockStyle.Fill,SizeMode=PictureBoxSizeMode.Zoom,Image=new Bitmap(new MemoryStream(ScreenshotBytes(dataUrl)))};
+view.Controls.Add(picture);
+view.FormClosed+=(s,e)=>{picture.Image.Dispose();view.Dispose();};
+view.Show(this);
+}
+// The file the capture kept for this picture is deleted; the dashboard drops its own copy.
+object DeleteScreenshot(string dataUrl)
+{
+File.Delete(ScreenshotFile(ScreenshotBytes(dataUrl)));
+return new{ok=true};
+}
+string ScreenshotFile(byte[] png)
+{
+using(var sha=SHA256.Create())return Path.Combine(data,"screenshots",BitConverter.ToString(sha.ComputeHash(png)).Replace("-","")+".png");
+}
+static byte[] ScreenshotBytes(string dataUrl)
+{
+if(!dataUrl.StartsWith("data:image/png;base64,"))throw new Exception("Capture invalide.");
+return Convert.FromBase64String(dataUrl.Substring(dataUrl.IndexOf(',')+1));
+}
 }
 }
