@@ -175,7 +175,7 @@ using(var memory=new MemoryStream())
 }
 void ViewScreenshot(string dataUrl)
 {
-var view=new Form{Text="Capture TORTELIN",Width=1100,Height=760,StartPosition=FormStartPosition.CenterParent};
+var view=new Form{Text="Capture TORTELIN",Width=1100,Height=760};
 var picture=new PictureBox{Dock=DockStyle.Fill,SizeMode=PictureBoxSizeMode.Zoom,Image=new Bitmap(new MemoryStream(ScreenshotBytes(dataUrl)))};
 view.Controls.Add(picture);
 view.FormClosed+=(s,e)=>{picture.Image.Dispose();view.Dispose();};
@@ -193,7 +193,6 @@ using(var sha=SHA256.Create())return Path.Combine(data,"screenshots",BitConverte
 }
 static byte[] ScreenshotBytes(string dataUrl)
 {
-if(!dataUrl.StartsWith("data:image/png;base64,"))throw new Exception("Capture invalide.");
 return Convert.FromBase64String(dataUrl.Substring(dataUrl.IndexOf(',')+1));
 }
 }
