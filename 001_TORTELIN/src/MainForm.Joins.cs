@@ -8,12 +8,19 @@ namespace TORTELIN
     {
         private bool hangarArmed;
         private string status = "";
+        // The RSI window's cache action, set by EnsureRsi: its cache button and the dashboard's
+        // clearRsiCache run it.
+        private Func<Task> clearRsiCache;
 
         private void Notify() { Notify(false); }
 
         private void Reply(string id, object result) { Reply(id, result, null); }
 
-        // PLACEHOLDER until its issue is resolved.
-        private Task<object> ClearRsiCache() { throw new NotImplementedException(); }
+        private async Task<object> ClearRsiCache()
+        {
+            await EnsureRsi(false);
+            await clearRsiCache();
+            return new { ok = true };
+        }
     }
 }

@@ -272,6 +272,7 @@ namespace TORTELIN
                     store.Save();
                 }
                 dashboard.Cache().Cleanup("precious").Apply(dashboard);
+                dashboard.CoreWebView2.SetVirtualHostNameToFolderMapping("tortelin.local", assets, CoreWebView2HostResourceAccessKind.Allow);
                 dashboard.CoreWebView2.Navigate(UrlPolicy.DashboardUrl);
                 await RefreshCatalog();
                 if (connectionStatus != "connected") ProbeAccount();
@@ -333,7 +334,7 @@ namespace TORTELIN
             back.Click += delegate(object s, EventArgs e) { if (rsi.CanGoBack) rsi.GoBack(); };
             forward.Click += delegate(object s, EventArgs e) { if (rsi.CanGoForward) rsi.GoForward(); };
             refresh.Click += delegate(object s, EventArgs e) { rsi.Reload(); };
-            Action clearRsiCache = async delegate()
+            clearRsiCache = async delegate()
             {
                 cache.Enabled = false;
                 // A running import is aborted before clearing. Wiping cookies mid-scan would leave

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 namespace TORTELIN
@@ -13,40 +17,129 @@ namespace TORTELIN
     {
         public const string DashboardUrl = "https://tortelin.local/dashboard.html";
         public const string InstalledSource = "https://robertsspaceindustries.com/account/pledges";
-        public static bool Dashboard(string url) { throw new NotImplementedException(); }
-        public static bool Local(string url) { throw new NotImplementedException(); }
-        public static bool Trusted(string url) { throw new NotImplementedException(); }
-        public static bool RSI(string url) { throw new NotImplementedException(); }
-        public static bool Hangar(string url) { throw new NotImplementedException(); }
-        public static bool App(string url) { throw new NotImplementedException(); }
-        public static bool Account(string url) { throw new NotImplementedException(); }
-        public static bool Allowed(string url) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// The dashboard page, whatever its query or fragment.
+        /// </summary>
+        public static bool Dashboard(string url) { return Local(url) && new Uri(url).AbsolutePath == "/dashboard.html"; }
+
+        /// <summary>
+        /// The tortelin.local host, mapped to the assets folder.
+        /// </summary>
+        public static bool Local(string url) { return Https(url, "tortelin.local"); }
+
+        /// <summary>
+        /// The local pages and the RSI site.
+        /// </summary>
+        public static bool Trusted(string url) { return Local(url) || RSI(url); }
+
+        /// <summary>
+        /// The official RSI site: https on robertsspaceindustries.com, the only host the code names.
+        /// </summary>
+        public static bool RSI(string url) { return Https(url, "robertsspaceindustries.com"); }
+
+        /// <summary>
+        /// The hangar: the pledges page and its numbered pages (?page=…).
+        /// </summary>
+        public static bool Hangar(string url) { return RSI(url) && new Uri(url).AbsolutePath == "/account/pledges"; }
+
+        /// <summary>
+        /// The RSI window (EnsureRsi). EnableRsi logs out through this window too, so it takes what
+        /// Account takes.
+        /// </summary>
+        public static bool App(string url) { return Account(url); }
+
+        /// <summary>
+        /// The RSI site, and the blank page a logout loads before it clears the session.
+        /// </summary>
+        public static bool Account(string url) { return RSI(url) || url == "about:blank"; }
+
+        /// <summary>
+        /// The market calls post only to the RSI site.
+        /// </summary>
+        public static bool Allowed(string url) { return RSI(url); }
+
+        static bool Https(string url, string host)
+        {
+            Uri u;
+            return Uri.TryCreate(url, UriKind.Absolute, out u) && u.Scheme == "https" && u.IsDefaultPort && u.UserInfo.Length == 0 && u.Host == host;
+        }
     }
 
+    /// <summary>
+    /// The object the dashboard page sees as chrome.webview.hostObjects.tortelin.
+    /// </summary>
+    [ComVisible(true)]
     public sealed class HostBridge
     {
-        public HostBridge(MainForm form) { throw new NotImplementedException(); }
+        public HostBridge(MainForm form) { }
     }
 
+    /// <summary>
+    /// The browsing data to clear in a view, named by kind and cleared through its profile.
+    /// </summary>
     public class WebView2Cache
     {
-        public WebView2Cache Cleanup(string kind) { throw new NotImplementedException(); }
-        public void Apply(WebView2 view) { throw new NotImplementedException(); }
-        public Task ApplyAsync(WebView2 view) { throw new NotImplementedException(); }
+        static readonly Dictionary<string, CoreWebView2BrowsingDataKinds> Kinds = new Dictionary<string, CoreWebView2BrowsingDataKinds>
+        {
+            // What a site keeps for itself: local storage, IndexedDB, WebSQL, file systems.
+            { "precious", CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.WebSql | CoreWebView2BrowsingDataKinds.FileSystems },
+            { "service", CoreWebView2BrowsingDataKinds.ServiceWorkers },
+            // The scripts and responses a site caches itself.
+            { "scripts", CoreWebView2BrowsingDataKinds.CacheStorage },
+            // The HTTP cache of the server's pages.
+            { "php", CoreWebView2BrowsingDataKinds.DiskCache },
+            { "all", CoreWebView2BrowsingDataKinds.AllProfile },
+        };
+        CoreWebView2BrowsingDataKinds kinds;
+
+        public WebView2Cache Cleanup(string kind) { kinds |= Kinds[kind]; return this; }
+
+        /// <summary>
+        /// Starts the clearing without waiting for it.
+        /// </summary>
+        public void Apply(WebView2 view) { var clearing = ApplyAsync(view); }
+
+        public Task ApplyAsync(WebView2 view) { return view.CoreWebView2.Profile.ClearBrowsingDataAsync(kinds); }
     }
 
     public static class WebView2CacheExtensions
     {
-        public static WebView2Cache Cache(this WebView2 view) { throw new NotImplementedException(); }
+        public static WebView2Cache Cache(this WebView2 view) { return new WebView2Cache(); }
     }
 
+    /// <summary>
+    /// An RSI user-data folder left by an earlier run: root-&lt;process id&gt;, the folder EnsureRsi
+    /// falls back to when root can't be used.
+    /// </summary>
     public sealed class UserDataFolder
     {
-        public static string Current { get { throw new NotImplementedException(); } }
-        public static IEnumerable<UserDataFolder> RemoveLegacy(string root, string current) { throw new NotImplementedException(); }
-        public void RemoveIfExists() { throw new NotImplementedException(); }
+        readonly string path;
+
+        UserDataFolder(string path) { this.path = path; }
+
+        /// <summary>
+        /// This process's id, the name of its own fallback folder.
+        /// </summary>
+        public static string Current { get { return Process.GetCurrentProcess().Id.ToString(); } }
+
+        /// <summary>
+        /// The root-* folders beside root, except the one of the current process.
+        /// </summary>
+        public static IEnumerable<UserDataFolder> RemoveLegacy(string root, string current)
+        {
+            string parent = Path.GetDirectoryName(root);
+            if (!Directory.Exists(parent)) yield break;
+            foreach (string folder in Directory.GetDirectories(parent, Path.GetFileName(root) + "-*"))
+                if (Path.GetFileName(folder) != Path.GetFileName(root) + "-" + current) yield return new UserDataFolder(folder);
+        }
+
+        public void RemoveIfExists() { if (Directory.Exists(path)) Directory.Delete(path, true); }
     }
 
+    /// <summary>
+    /// The hidden window that hosts a browser the user does not see (identity check, current offers).
+    /// </summary>
     public sealed class IdentityWindow : Form
     {
     }
