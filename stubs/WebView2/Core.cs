@@ -282,5 +282,5 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2PermissionState { Deny = 2 }
     public enum CoreWebView2WebErrorStatus { OperationCanceled = 14 }
     public enum CoreWebView2HostResourceAccessKind { Allow = 1 }
-    [Flags] public enum CoreWebView2BrowsingDataKinds { AllProfile = 16384 }
+    [Flags] public enum CoreWebView2BrowsingDataKinds { FileSystems = 1, IndexedDb = 2, LocalStorage = 4, WebSql = 8, CacheStorage = 16, DiskCache = 256, AllProfile = 16384, ServiceWorkers = 32768 }
 }
