@@ -43,19 +43,21 @@ namespace TORTELIN.Tests
         {
             string chain = Guid.NewGuid().ToString("N");
             string caption = null;
-            var timer = new System.Windows.Forms.Timer { Interval = 200 };
-            timer.Tick += (o, e) =>
+            Ui.Run(() =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(x => !x.InvokeRequired).ToList()) { caption = f.Text; f.Close(); }
-            };
-            timer.Start();
-            Exe.GetType("TORTELIN.Launcher").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new[] { "tortelin-hangar://chain/" + chain } });
-            timer.Dispose();
+                var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                timer.Tick += (o, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(x => !x.InvokeRequired).ToList()) { caption = f.Text; f.Close(); }
+                };
+                timer.Start();
+                Exe.GetType("TORTELIN.Launcher").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { new[] { "tortelin-hangar://chain/" + chain } });
+                timer.Dispose();
+                Assert.False(File.Exists(Path.Combine(Ui.Data, "open-chain.txt")));
+            });
             Assert.Equal("Bêta TORTELIN terminée", caption);
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\tortelin-hangar"));
-            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TORTELIN", "HangarCCU", "Data", "open-chain.txt");
-            Assert.False(File.Exists(file) && File.ReadAllText(file).Contains(chain));
         }
     }
 }

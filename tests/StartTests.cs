@@ -33,7 +33,8 @@ namespace TORTELIN.Tests
         [Fact]
         public void StartShowsTheExpiryNoticeAndEnds()
         {
-            string captions = CloseDialogsWhile(() => RunMain());
+            string captions = "";
+            Ui.Run(() => captions = CloseDialogsWhile(() => RunMain()));
             Assert.Contains("Bêta TORTELIN terminée", captions);
             Assert.DoesNotContain("MainForm", captions);
         }
@@ -45,7 +46,8 @@ namespace TORTELIN.Tests
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime-check.json");
             File.Delete(file);
-            string captions = CloseDialogsWhile(() => RunMain("--diagnose"));
+            string captions = "";
+            Ui.Run(() => captions = CloseDialogsWhile(() => RunMain("--diagnose")));
             Assert.Equal("Form:TORTELIN Hangar & CCU;", captions.Replace("MessageBoxForm", "Form"));
             Assert.False(File.Exists(file));
         }
