@@ -94,10 +94,12 @@ namespace TORTELIN.Tests
         public void PosterPictureIsKeptInData() => Ui.Run(() =>
         {
             RsiSite.Handle = r => r.Path == "/media/a-large.png" ? new RsiReply("PICTURE") : null;
-            var catalog = Json.Parse("{\"ships\":[{\"id\":\"1\",\"src\":\"/media/a.jpg\",\"srcLarge\":\"/media/a-large.png\"}]}");
+            var saved = new StateStore(Ui.Data);
+            saved.State["catalog"] = Json.Parse("{\"ships\":[{\"id\":\"1\",\"src\":\"/media/a.jpg\",\"srcLarge\":\"/media/a-large.png\"}]}");
+            saved.Save();
             for (int i = 0; i < 2; i++)
             {
-                var task = PosterAssets.Load(catalog, Ui.Data, "1", "large");
+                var task = PosterAssets.Load("assets", Ui.Data, "1", "large");
                 Ui.PumpUntil(() => task.IsCompleted, 5000);
                 Assert.Equal("data:image/png;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("PICTURE")), Json.Text(Ui.Parse(Json.Encode(task.Result)), "dataUrl"));
             }

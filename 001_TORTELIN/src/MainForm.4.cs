@@ -42,7 +42,7 @@ else if(type=="saveState")
   store.MergeLocal(Json.Map(Json.Get(message,"values")));Notify(true);Reply(id,new{ok=true});
  }
  else if(type=="playerProfile")Reply(id,await GetPlayerProfile());
- else if(type=="posterImage")Reply(id,await PosterAssets.Load(Json.Get(store.State,"catalog"),data,Json.Text(message,"modelId"),Json.Text(message,"view")));
+ else if(type=="posterImage")Reply(id,await PosterAssets.Load(assets,data,Json.Text(message,"modelId"),Json.Text(message,"view")));
 else if(type=="export"){Export(message);Reply(id,new{ok=true});}
  else if(type=="command")
 {

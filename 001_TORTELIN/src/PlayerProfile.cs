@@ -68,11 +68,12 @@ namespace TORTELIN
     public static class PosterAssets
     {
         /// <summary>
-        /// The view "large" gives the model's srcLarge picture, any other its src picture. The
-        /// picture is returned as a data URL the dashboard can show.
+        /// The view "large" gives the model's srcLarge picture, any other its src picture, from the
+        /// catalog saved in the Data folder. The picture is returned as a data URL the dashboard can show.
         /// </summary>
-        public static async Task<object> Load(object catalog, string data, string modelId, string view)
+        public static async Task<object> Load(string assets, string data, string modelId, string view)
         {
+            object catalog = Json.Get(new StateStore(data).State, "catalog");
             object model = (Json.Array(Json.Get(catalog, "ships")) ?? new object[0]).FirstOrDefault(x => Json.Text(x, "id") == modelId);
             string src = Json.Text(model, view == "large" ? "srcLarge" : "src");
             if (src.Length == 0) throw new Exception("Image du vaisseau introuvable.");
