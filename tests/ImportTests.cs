@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
@@ -13,41 +11,10 @@ using Xunit;
 namespace TORTELIN.Tests
 {
     // The hangar import and the RSI account (JOBS 4 and 5), behind the expiry check: MainForm is made
-    // directly, the RSI pages are played through the stand-in's hook, and the ship matrix that
-    // MainForm loads at start is served by a loopback listener.
+    // directly and the RSI pages are played through the stand-in's hook.
     public class ImportTests
     {
         const string Pilot = "{\"channel\":\"TORTELIN_ACCOUNT\",\"status\":\"connected\",\"handle\":\"Pilot\"}";
-
-        static ImportTests()
-        {
-            var listener = new HttpListener();
-            int port = 0;
-            for (int tries = 0; port == 0; tries++)
-            {
-                port = new Random().Next(20000, 60000);
-                try { listener.Prefixes.Add("http://127.0.0.1:" + port + "/"); listener.Start(); }
-                catch when (tries < 5) { listener = new HttpListener(); port = 0; }
-            }
-            Task.Run(() =>
-            {
-                while (true)
-                {
-                    var context = listener.GetContext();
-                    byte[] body = Encoding.UTF8.GetBytes("{\"data\":[{\"id\":\"1\",\"name\":\"Aurora MR\"}]}");
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            });
-            WebRequest.RegisterPrefix("https://robertsspaceindustries.com/ship-matrix/", new Loopback(port));
-        }
-
-        sealed class Loopback : IWebRequestCreate
-        {
-            readonly int port;
-            public Loopback(int port) { this.port = port; }
-            public WebRequest Create(Uri uri) => WebRequest.Create("http://127.0.0.1:" + port + uri.PathAndQuery);
-        }
 
         static object Field(MainForm form, string name) =>
             typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
