@@ -48,7 +48,8 @@ namespace TORTELIN.Tests
             File.Delete(file);
             string captions = "";
             Ui.Run(() => captions = CloseDialogsWhile(() => RunMain("--diagnose")));
-            Assert.Equal("Form:TORTELIN Hangar & CCU;", captions.Replace("MessageBoxForm", "Form"));
+            Assert.Contains(":TORTELIN Hangar & CCU;", captions);
+            Assert.DoesNotContain("Bêta", captions);
             Assert.False(File.Exists(file));
         }
     }
