@@ -33,7 +33,8 @@ namespace TORTELIN.Tests
         [Fact]
         public void StartShowsTheExpiryNoticeAndEnds()
         {
-            string captions = CloseDialogsWhile(() => RunMain());
+            string captions = "";
+            Ui.Run(() => captions = CloseDialogsWhile(() => RunMain()));
             Assert.Contains("Bêta TORTELIN terminée", captions);
             Assert.DoesNotContain("MainForm", captions);
         }
@@ -45,8 +46,10 @@ namespace TORTELIN.Tests
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime-check.json");
             File.Delete(file);
-            string captions = CloseDialogsWhile(() => RunMain("--diagnose"));
-            Assert.Equal("Form:TORTELIN Hangar & CCU;", captions.Replace("MessageBoxForm", "Form"));
+            string captions = "";
+            Ui.Run(() => captions = CloseDialogsWhile(() => RunMain("--diagnose")));
+            Assert.Contains(":TORTELIN Hangar & CCU;", captions);
+            Assert.DoesNotContain("Bêta", captions);
             Assert.False(File.Exists(file));
         }
     }

@@ -13,12 +13,11 @@ using Xunit;
 namespace TORTELIN.Tests
 {
     // The store jobs on an RsiStore: Alpha (a start), Beta (Warbond cheaper than Standard), Gamma (not).
-    public class StoreTests : IDisposable
+    public class StoreTests
     {
         const string Hangar = "https://robertsspaceindustries.com/account/pledges";
         readonly RsiStore shop = new RsiStore();
-        readonly RsiSite site;
-        Func<RsiSite.Call, object> answer;
+        Func<RsiRequest, RsiReply> answer;
         readonly object[] beta = { new { model = "Beta", price = 10000 } };
         MainForm form;
 
@@ -28,10 +27,7 @@ namespace TORTELIN.Tests
             shop.Ships.Add((2, "Beta", 10000, 9000, false));
             shop.Ships.Add((3, "Gamma", 15000, 15000, false));
             answer = shop.Answer;
-            site = new RsiSite(c => answer(c));
         }
-
-        public void Dispose() => site.Dispose();
 
         FieldInfo Field(string name) => typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
         Dictionary<string, object> State => ((StateStore)Field("store").GetValue(form)).State;
@@ -43,6 +39,7 @@ namespace TORTELIN.Tests
         // MainForm and its dashboard; with rsi, an RSI window signed in on the hangar (cookie Rsi-Token).
         CoreWebView2 Open(bool rsi = false)
         {
+            RsiSite.Handle = r => answer(r);
             form = Ui.ShowMainForm();
             var dashboard = Ui.Dashboard();
             Ui.PumpUntil(() => (bool)Field("dashboardReady").GetValue(form), 3000);
@@ -56,6 +53,7 @@ namespace TORTELIN.Tests
             return dashboard;
         }
 
+        static List<RsiRequest> Posts() { lock (RsiSite.Requests) return RsiSite.Requests.Where(r => r.Method == "POST").ToList(); }
         static Dictionary<string, object> Ask(CoreWebView2 dashboard, string method, object payload = null) => Ui.Ask(dashboard, new { id = method, method, payload }, 8000);
 
         [Fact]
@@ -67,7 +65,7 @@ namespace TORTELIN.Tests
             Assert.Equal(10000, Get(result, "offers.0.previousPledgePrice"));
             Assert.Equal(new object[] { "unavailable" }, Each(result, "warnings", "status"));
             // The check uses the RSI window's session.
-            Assert.All(site.Calls.Where(c => c.Method == "POST"), c => Assert.Equal("page-token", c.Headers["X-Rsi-Token"]));
+            Assert.All(Posts(), c => Assert.Equal("page-token", c.Headers["X-Rsi-Token"]));
         });
 
         [Fact]
@@ -145,7 +143,7 @@ namespace TORTELIN.Tests
             var dashboard = Open(true);
             State["offers"] = new object[0];
             Assert.Equal("Aucune offre RSI n’est chargée pour le moment.", Ask(dashboard, "warbondCheck", beta)["error"]);
-            Assert.DoesNotContain(site.Calls, c => c.Method == "POST");
+            Assert.Empty(Posts());
         });
 
         [Fact]
@@ -155,7 +153,7 @@ namespace TORTELIN.Tests
             var post = typeof(MainForm).GetMethod("PostStoreEndpoint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new MarketClient(), "https://robertsspaceindustries.com/api/store/setCurrency", new { } });
             var error = Assert.Throws<AggregateException>(() => Wait((Task<string>)post));
             Assert.Equal("URL marché refusée.", error.InnerException.Message);
-            Assert.DoesNotContain(site.Calls, c => c.Method == "POST");
+            Assert.Empty(Posts());
         });
     }
 }

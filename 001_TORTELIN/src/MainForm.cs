@@ -272,6 +272,7 @@ namespace TORTELIN
                     store.Save();
                 }
                 dashboard.Cache().Cleanup("precious").Apply(dashboard);
+                dashboard.CoreWebView2.SetVirtualHostNameToFolderMapping("tortelin.local", assets, CoreWebView2HostResourceAccessKind.Allow);
                 dashboard.CoreWebView2.Navigate(UrlPolicy.DashboardUrl);
                 await RefreshCatalog();
                 if (connectionStatus != "connected") ProbeAccount();
@@ -333,7 +334,7 @@ namespace TORTELIN
             back.Click += delegate(object s, EventArgs e) { if (rsi.CanGoBack) rsi.GoBack(); };
             forward.Click += delegate(object s, EventArgs e) { if (rsi.CanGoForward) rsi.GoForward(); };
             refresh.Click += delegate(object s, EventArgs e) { rsi.Reload(); };
-            Action clearRsiCache = async delegate()
+            clearRsiCache = async delegate()
             {
                 cache.Enabled = false;
                 // A running import is aborted before clearing. Wiping cookies mid-scan would leave
@@ -620,7 +621,8 @@ namespace TORTELIN
             if (pending || scanning)
                 return;
             pending = true;
-            if (rsi == null || rsi.CoreWebView2 == null)
+            // Away from the hangar no probe can move the import on, so it is opened there.
+            if (rsi == null || rsi.CoreWebView2 == null || !UrlPolicy.Hangar(rsi.CoreWebView2.Source))
             {
                 await BeginImport(true);
                 return;
@@ -846,7 +848,12 @@ namespace TORTELIN
                     Notify(true);
                 }
                 else if (pending && job.Length > 0)
+                {
+                    // Evaluate takes the probing over; left set, its guard would refuse every
+                    // later pass of this job once a pass found the hangar not ready.
+                    probing = false;
                     await Evaluate();
+                }
                 else if (pending || (sameAccount && !store.HasInventory))
                 {
                     await BeginImport(false);
@@ -916,6 +923,13 @@ namespace TORTELIN
 
         private async Task LogoutRsi()
         {
+            // Only a hangar page can call RSI's logout. Elsewhere, or with no RSI window yet, the
+            // session is ended by clearing the RSI profile instead (EnableRsi).
+            if (!loggingOut && (rsi == null || rsi.CoreWebView2 == null || !UrlPolicy.Hangar(rsi.CoreWebView2.Source)))
+            {
+                await EnableRsi();
+                return;
+            }
             if (loggingOut || rsi == null || rsi.CoreWebView2 == null || !UrlPolicy.Hangar(rsi.CoreWebView2.Source))
                 return;
             // Logging out during a scan is refused because the scanner depends on the session.
@@ -933,6 +947,8 @@ namespace TORTELIN
                 // navigates away.
                 await Task.Delay(800);
                 store.State["rsiLoggedOut"] = true;
+                // ApplyAccount ignores accounts read while logging out; this one is the logout's own.
+                loggingOut = false;
                 ApplyAccount(new Dictionary<string, object> { { "status", "disconnected" }, { "handle", "" } });
                 Notify(true);
                 probingJob = "";

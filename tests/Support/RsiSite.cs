@@ -1,92 +1,104 @@
-// Loopback RSI site: while a RsiSite lives, WebRequests to https://robertsspaceindustries.com/ go to its
-// listener on 127.0.0.1 (WebRequest.RegisterPrefix). answer(call) gives the body: a string as is, any other
-// object as JSON; status 200, or 500 when answer throws. Calls lists what the app sent.
+// Test helper: plays the RSI site. WebRequest.RegisterPrefix routes every https://robertsspaceindustries.com/
+// request of this process to a loopback HttpListener whose answers the test computes (Handle).
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 
 namespace TORTELIN.Tests
 {
-    public sealed class RsiSite : IDisposable
+    public sealed class RsiRequest
     {
-        public sealed class Call { public string Method, Path; public NameValueCollection Headers; public Dictionary<string, object> Json; }
+        public string Method, Path, Body;
+        public WebHeaderCollection Headers;
+    }
 
-        static RsiSite current;
-        readonly HttpListener listener = new HttpListener();
-        readonly Func<Call, object> answer;
-        readonly Uri root;
-        public readonly List<Call> Calls = new List<Call>();
+    public sealed class RsiReply
+    {
+        public int Status = 200;
+        public string Body = "";
+        public string ContentType = "application/json";
+        public Dictionary<string, string> Headers = new Dictionary<string, string>();
+        public RsiReply(string body, int status = 200) { Body = body; Status = status; }
+    }
 
-        static RsiSite() => WebRequest.RegisterPrefix("https://robertsspaceindustries.com/", new Route());
+    public static class RsiSite
+    {
+        // Two ships with pictures: what RefreshCatalog downloads at every MainForm start.
+        public const string ShipMatrix = "{\"data\":[{\"id\":\"1\",\"name\":\"Aurora MR\",\"manufacturer\":{\"name\":\"Roberts Space Industries\",\"code\":\"RSI\"},\"media\":[{\"images\":{\"store_small\":\"https://robertsspaceindustries.com/media/aurora-small.jpg\",\"store_slideshow_large\":\"https://robertsspaceindustries.com/media/aurora-large.jpg\"}}]},{\"id\":\"2\",\"name\":\"Cutlass Black\",\"manufacturer\":{\"name\":\"Drake Interplanetary\",\"code\":\"DRAK\"},\"media\":[]}]}";
 
-        public RsiSite(Func<Call, object> answer)
+        // The test's answer to a request; null gives 404. Ui.Run resets it to Default before each test.
+        public static Func<RsiRequest, RsiReply> Handle = Default;
+        public static readonly List<RsiRequest> Requests = new List<RsiRequest>();
+        static readonly HttpListener listener = new HttpListener();
+        static readonly string root;
+
+        public static RsiReply Default(RsiRequest r) => r.Path.StartsWith("/ship-matrix/index") ? new RsiReply(ShipMatrix) : null;
+
+        public static void Reset() { Handle = Default; lock (Requests) Requests.Clear(); }
+
+        static RsiSite()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            root = new Uri("http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/");
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            this.answer = answer;
-            listener.Prefixes.Add(root.AbsoluteUri);
+            root = "http://127.0.0.1:" + port;
+            listener.Prefixes.Add(root + "/");
             listener.Start();
-            current = this;
-            Task.Run(async () => { while (true) { var c = await listener.GetContextAsync(); var _ = Task.Run(() => Serve(c)); } });
+            listener.BeginGetContext(Serve, null);
+            WebRequest.RegisterPrefix("https://robertsspaceindustries.com/", new Creator());
         }
 
-        void Serve(HttpListenerContext context)
+        // Touching the class starts the listener and the routing.
+        public static void Start() { }
+
+        sealed class Creator : IWebRequestCreate
         {
-            var call = new Call { Method = context.Request.HttpMethod, Path = context.Request.Url.AbsolutePath, Headers = context.Request.Headers };
-            try { call.Json = Ui.Parse(new StreamReader(context.Request.InputStream).ReadToEnd()); } catch { }
-            lock (Calls) Calls.Add(call);
-            object body;
-            try { body = answer(call); } catch (Exception ex) { body = ex.Message; context.Response.StatusCode = 500; }
-            byte[] bytes = Encoding.UTF8.GetBytes(body as string ?? Ui.Serializer.Serialize(body));
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            public WebRequest Create(Uri uri) => WebRequest.CreateHttp(root + uri.PathAndQuery);
         }
 
-        public void Dispose()
+        static void Serve(IAsyncResult ar)
         {
-            current = null;
-            listener.Close();
-        }
-
-        sealed class Route : IWebRequestCreate
-        {
-            public WebRequest Create(Uri uri)
-            {
-                var request = WebRequest.Create(new Uri(current?.root ?? new Uri("http://127.0.0.1:9/"), uri.PathAndQuery));
-                request.Proxy = null;
-                return request;
-            }
+            HttpListenerContext context;
+            try { context = listener.EndGetContext(ar); } catch { return; }
+            listener.BeginGetContext(Serve, null);
+            var request = new RsiRequest { Method = context.Request.HttpMethod, Path = context.Request.Url.PathAndQuery, Headers = new WebHeaderCollection() };
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) request.Body = reader.ReadToEnd();
+            foreach (string key in context.Request.Headers.AllKeys) request.Headers[key] = context.Request.Headers[key];
+            lock (Requests) Requests.Add(request);
+            RsiReply reply;
+            try { reply = Handle(request) ?? new RsiReply("", 404); }
+            catch (Exception ex) { reply = new RsiReply(ex.Message, 500); }
+            context.Response.StatusCode = reply.Status;
+            context.Response.ContentType = reply.ContentType;
+            foreach (var header in reply.Headers) context.Response.Headers[header.Key] = header.Value;
+            byte[] bytes = Encoding.UTF8.GetBytes(reply.Body);
+            try { context.Response.OutputStream.Write(bytes, 0, bytes.Length); context.Response.Close(); } catch { }
         }
     }
 
     // A store computed from its ships (id, name, msrp, warbond, start): each sells a Standard SKU at msrp and,
     // if warbond > 0, a Warbond SKU at that price; an upgrade costs the SKU price minus the source's msrp;
     // start ships can be upgraded from. Prices are in USD until the app asks for EUR and Euro holds.
-    // EndlessPages: the store search never gives a short page.
+    // EndlessPages: the store search never gives a short page. Use: RsiSite.Handle = store.Answer.
     public sealed class RsiStore
     {
         public readonly List<(int id, string name, int msrp, int warbond, bool start)> Ships = new List<(int, string, int, int, bool)>();
         public bool Euro = true, EndlessPages;
         bool euro;
 
-        public object Answer(RsiSite.Call call)
+        public RsiReply Answer(RsiRequest request)
         {
-            var j = call.Json ?? new Dictionary<string, object>();
+            if (request.Method == "GET") return RsiSite.Default(request) ?? new RsiReply("<html></html>");
+            var j = Ui.Parse(request.Body);
             string q = j.TryGetValue("query", out object v) ? (string)v : "";
             var vars = j.TryGetValue("variables", out v) ? v as Dictionary<string, object> : null;
-            if (call.Path == "/ship-matrix/index") return new { data = Ships.Select(s => new { id = "" + s.id, s.name }) };
-            if (call.Method == "GET") return "<html></html>";
-            if (call.Path == "/api/store/setCurrency") euro = Euro && (j.TryGetValue("currency", out v) || j.TryGetValue("currencyCode", out v)) && "EUR".Equals(v);
-            if (call.Path.StartsWith("/api/")) return new { success = 1 };
+            if (request.Path == "/api/store/setCurrency") euro = Euro && (j.TryGetValue("currency", out v) || j.TryGetValue("currencyCode", out v)) && "EUR".Equals(v);
+            if (request.Path.StartsWith("/api/")) return new RsiReply("{}");
             var pricing = new { currencyCode = euro ? "EUR" : "USD", exponent = 2, exchangeRate = 9200, taxRate = 0, isTaxInclusive = false, taxInclusive = true };
             var from = Regex.Match(q, @"to\(from: (\d+)\)");
             object data;
@@ -100,7 +112,7 @@ namespace TORTELIN.Tests
                 int floor = Ships.First(s => "" + s.id == from.Groups[1].Value).msrp;
                 data = new { to = new { ships = Ships.Where(s => s.msrp > floor).Select(s => new { id = "" + s.id, skus = Skus(s).Select(k => new { k.id, k.title, available = true, upgradePrice = k.amount - floor }) }) } };
             }
-            else if (call.Path.StartsWith("/pledge-store/"))
+            else if (request.Path.StartsWith("/pledge-store/"))
                 data = new { app = new { pricing }, ships = Ships.Select(s => new { id = "" + s.id, s.name, s.msrp }), from = new { ships = Ships.Where(s => s.start).Select(s => new { id = "" + s.id }) } };
             else if (q.Contains("gemdeliveryprogram")) data = new { store = new { gemdeliveryprogram = new { disableclaim = true } } };
             else if (q.Contains("buyItem"))
@@ -113,7 +125,7 @@ namespace TORTELIN.Tests
                     : Ships.SelectMany(s => Skus(s).Select(k => (k.id, k.title, path: "ships/" + s.name + (k.id[0] == 'w' ? "-Warbond" : ""), k.amount))).Skip(page * 100 - 100).Take(100);
                 data = new { store = new { context = new { pricing }, search = new { resources = items.Select(i => new { i.id, i.title, url = "/pledge/" + i.path, isWarbond = i.id[0] == 'w', stock = new { available = true }, price = new { i.amount } }) } } };
             }
-            return new { data };
+            return new RsiReply(Ui.Serializer.Serialize(new { data }));
         }
 
         static IEnumerable<(string id, string title, int amount)> Skus((int id, string name, int msrp, int warbond, bool start) s)
