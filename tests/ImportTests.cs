@@ -153,5 +153,66 @@ namespace TORTELIN.Tests
             Assert.True(Ui.PumpUntil(() => Phase(form) == "error", 3000));
             Assert.Contains("75 secondes", Json.Text(Json.Get(Store(form).State, "progress"), "message"));
         });
+
+        [Fact]
+        public void SameAccountWithAnInventoryFinishesWithoutAScan() => Ui.Run(() =>
+        {
+            var saved = new StateStore(Ui.Data);
+            saved.State["account"] = new Dictionary<string, object> { { "handle", "Pilot" } };
+            saved.State["pledges"] = new object[0];
+            saved.Save();
+            var form = Ui.ShowMainForm();
+            PlayPages(Pilot);
+            Ui.Ask(Ui.Dashboard(), "{\"id\":\"r\",\"method\":\"retry\"}");
+            Assert.True(Ui.PumpUntil(() => Phase(form) == "complete", 8000));
+            Assert.DoesNotContain(PageHook.Scripts(Rsi()), s => s.Contains("TORTELINDesktopScan("));
+        });
+
+        [Fact]
+        public void ClosingMidImportSavesTheErrorProgress() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            Start(form, Pilot);
+            form.Close();
+            Assert.Equal("error", Json.Text(Json.Get(new StateStore(Ui.Data).State, "progress"), "phase"));
+        });
+
+        // probe answers the connection status; TORTELIN_SHOW_RSI (EnsureRsi(true)) shows the RSI window,
+        // whose back, forward and refresh buttons drive its view.
+        [Fact]
+        public void ProbeAndTheRsiWindowButtons() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            Assert.Equal("ready", Json.Text(Ui.Ask(Ui.Dashboard(), "{\"id\":\"p\",\"method\":\"probe\"}")["result"], "status"));
+            var show = (Task)typeof(MainForm).GetMethod("EnsureRsi", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { true });
+            Assert.True(Ui.PumpUntil(() => show.IsCompleted && Rsi().Source.Contains("ship-upgrade"), 5000));
+            Assert.True(((System.Windows.Forms.Form)Field(form, "rsiForm")).Visible);
+            Rsi().Navigate("https://robertsspaceindustries.com/account/pledges");
+            Assert.True(Ui.PumpUntil(() => Rsi().Source.EndsWith("/account/pledges"), 3000));
+            var buttons = ((System.Windows.Forms.Form)Field(form, "rsiForm")).Controls.OfType<System.Windows.Forms.Panel>().SelectMany(p => p.Controls.OfType<System.Windows.Forms.Button>()).ToList();
+            Func<string, System.Windows.Forms.Button> button = text => buttons.First(b => b.Text == text);
+            button("←").PerformClick();
+            Assert.True(Ui.PumpUntil(() => Rsi().Source.Contains("ship-upgrade"), 3000));
+            button("→").PerformClick();
+            Assert.True(Ui.PumpUntil(() => Rsi().Source.EndsWith("/account/pledges"), 3000));
+            int scripts = PageHook.Scripts(Rsi()).Count;
+            button("↻").PerformClick();
+            Assert.True(Ui.PumpUntil(() => PageHook.Scripts(Rsi()).Count > scripts, 3000));
+        });
+
+        // The expiry check every 15 seconds closes the window and shows the notice.
+        [Fact]
+        public void ExpiryTimerClosesTheWindow() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            var timer = (System.Windows.Forms.Timer)Field(form, "betaExpiryTimer");
+            var close = new System.Windows.Forms.Timer { Interval = 200 };
+            close.Tick += (o, e) => { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<System.Windows.Forms.Form>().Where(f => f.Text == "Bêta TORTELIN terminée").ToList()) f.Close(); };
+            close.Start();
+            typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timer, new object[] { EventArgs.Empty });
+            close.Dispose();
+            Assert.False(form.Visible);
+            Assert.False(timer.Enabled);
+        });
     }
 }
