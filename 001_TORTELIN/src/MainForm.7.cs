@@ -82,14 +82,14 @@ namespace TORTELIN {
             if (!stillNeeded) return new { sent = false, reason = "no-longer-needed" };
             sendingWarbond = true;
             try {
-            var recheck = await CheckWarbonds(new object[] { new { wishId = Json.Text(item, "wishId"), from = Json.Text(item, "from"), to = Json.Text(item, "to") } });
+            var recheck = await ResolveWarbondOffers(new object[] { new { id = Json.Text(item, "wishId"), from = Json.Text(item, "from"), to = Json.Text(item, "to") } });
             // The result is encoded and reparsed so the Json helpers can read it like stored
             // state.
-            var check = (Json.Array(Json.Get(Json.Parse(Json.Encode(recheck)), "quotes")) ?? new object[0]).FirstOrDefault();
+            var check = (Json.Array(Json.Get(Json.Parse(Json.Encode(recheck)), "offers")) ?? new object[0]).FirstOrDefault();
             // A lower price still qualifies. An unavailable offer or a higher price than the alert
             // recorded cancels the mail.
-            if (Json.Text(check, "status") != "available" || Price(check, "price") > Price(item, "price")) return new { sent = false, reason = "offer-changed" };
-            var checkedPricing = await GetEuroPricing();
+            if (Json.Text(check, "status") != "available" || Price(check, "upgradePrice") > Price(item, "price")) return new { sent = false, reason = "offer-changed" };
+            var checkedPricing = Json.Parse(Json.Encode(await GetEuroPricing()));
             // Preferences are read again because the awaits above may span a settings change. The
             // mail goes out only if it is still enabled and the address is unchanged.
             var livePrefs = Json.Get(store.State, "warbondPrefs");
@@ -115,7 +115,7 @@ namespace TORTELIN {
                         message.Subject = "TORTELIN · Ton CCU Warbond est disponible : " + route;
                         message.SubjectEncoding = Encoding.UTF8;
                         message.BodyEncoding = Encoding.UTF8;
-                        message.Body = "Le CCU Warbond attendu est en vente sur RSI.\n\n" + route + "\nProjet : " + Json.Text(item, "planName") + " · objectif " + Json.Text(item, "target") + "\nPrix : " + EuroMoney(Price(check, "price"), checkedPricing) + "\nÉconomie par rapport au même CCU standard : " + EuroMoney(Price(check, "standardPrice") - Price(check, "price"), checkedPricing) + "\nVérifié le " + DateTime.UtcNow.ToString("u") + "\n\nVoir l’offre : " + MarketUrl + "\n\nRetrouve le projet dans TORTELIN > Chaînes CCU.\n" + "Pour désactiver les mails : Alertes Warbond > Recevoir les alertes par e-mail.\n";
+                        message.Body = "Le CCU Warbond attendu est en vente sur RSI.\n\n" + route + "\nProjet : " + Json.Text(item, "planName") + " · objectif " + Json.Text(item, "target") + "\nPrix : " + EuroMoney(Price(check, "upgradePrice"), checkedPricing) + "\nÉconomie par rapport au même CCU standard : " + EuroMoney(Price(check, "referencePrice") - Price(check, "upgradePrice"), checkedPricing) + "\nVérifié le " + DateTime.UtcNow.ToString("u") + "\n\nVoir l’offre : " + MarketUrl + "\n\nRetrouve le projet dans TORTELIN > Chaînes CCU.\n" + "Pour désactiver les mails : Alertes Warbond > Recevoir les alertes par e-mail.\n";
                         string appLink = "tortelin-hangar://chain/" + Uri.EscapeDataString(Json.Text(item, "planId"));
                         // The plain text is kept, then HTML-encoded with newlines turned into
                         // <br>, so item fields cannot inject markup.
@@ -148,7 +148,27 @@ namespace TORTELIN {
         }
     
 
-        // PLACEHOLDER until its issue is resolved.
-        private Task SendMail(object config, string fromName, string subject, string body, bool html) { throw new NotImplementedException(); }
+        async Task SendMail(object config, string fromName, string subject, string body, bool html) {
+            // The config is encoded and reparsed so the Json helpers can read it. It carries no
+            // password, so the protected one is read from the stored config. The mail goes to the
+            // sender address itself.
+            var settings = Json.Parse(Json.Encode(config));
+            using (var client = new SmtpClient(Json.Text(settings, "host"), Price(settings, "port"))) {
+                client.EnableSsl = true;
+                client.UseDefaultCredentials = false;
+                if (Json.Text(settings, "user").Length > 0) {
+                    string password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Json.Text(MailConfig(), "passwordProtected")), null, DataProtectionScope.CurrentUser));
+                    client.Credentials = new NetworkCredential(Json.Text(settings, "user"), password);
+                }
+                using (var message = new MailMessage(new MailAddress(Json.Text(settings, "from"), fromName), new MailAddress(Json.Text(settings, "from")))) {
+                    message.Subject = subject;
+                    message.SubjectEncoding = Encoding.UTF8;
+                    message.BodyEncoding = Encoding.UTF8;
+                    message.Body = body;
+                    message.IsBodyHtml = html;
+                    await client.SendMailAsync(message);
+                }
+            }
+        }
 }
 }
