@@ -74,19 +74,19 @@ namespace TORTELIN.Tests
         [Fact]
         public void PlayerProfileIsFetchedCachedAndKeptWhenRsiFails() => Ui.Run(() =>
         {
-            var form = new MainForm();
+            var form = Ui.ShowMainForm();
+            Ui.Dashboard();
             State(form)["account"] = new Dictionary<string, object> { ["handle"] = "Pilot_1" };
-            RsiSite.Handle = r => r.Path == "/citizens/Pilot_1" ? new RsiReply("<div class=\"thumb\"><img src=\"/media/p.jpg\" /></div><div class=\"info\"><p class=\"entry\"><strong class=\"value\">Ace</strong></p><p class=\"entry\"><span class=\"label\">Handle name</span>\n<strong class=\"value\">Pilot_1</strong></p>") { ContentType = "text/html" } : null;
+            RsiSite.Handle = r => r.Path == "/citizens/Pilot_1" ? new RsiReply("<div class=\"thumb\"><img src=\"/media/p.jpg\" /></div><div class=\"info\"><p class=\"entry\"><strong class=\"value\">Ace</strong></p><p class=\"entry\"><span class=\"label\">Handle name</span>\n<strong class=\"value\">Pilot_1</strong></p>") { ContentType = "text/html" } : RsiSite.Default(r);
             var profile = Call(form, "GetPlayerProfile");
             Assert.Equal("Ace", Json.Text(profile, "moniker"));
             Assert.Equal("https://robertsspaceindustries.com/media/p.jpg", Json.Text(profile, "avatar"));
             Assert.Same(profile, Call(form, "GetPlayerProfile"));
-            Assert.Single(RsiSite.Requests);
+            Assert.Single(RsiSite.Requests, r => r.Path.StartsWith("/citizens/"));
             Json.Map(profile)["fetchedAt"] = DateTime.UtcNow.AddDays(-2).ToString("o");
             RsiSite.Handle = r => new RsiReply("", 500);
             Assert.Same(profile, Call(form, "GetPlayerProfile"));
-            Assert.Equal(2, RsiSite.Requests.Count);
-            form.Dispose();
+            Assert.Equal(2, RsiSite.Requests.Count(r => r.Path.StartsWith("/citizens/")));
         });
 
         // posterImage: the catalog model's picture, downloaded once and then read from Data.
