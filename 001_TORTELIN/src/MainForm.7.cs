@@ -149,9 +149,8 @@ namespace TORTELIN {
     
 
         async Task SendMail(object config, string fromName, string subject, string body, bool html) {
-            // The config is encoded and reparsed so the Json helpers can read it. It carries no
-            // password, so the protected one is read from the stored config. The mail goes to the
-            // sender address itself.
+            // The config is read once as a dictionary. It carries no password, so the protected one
+            // is read from the stored config. The mail goes to the sender address itself.
             var settings = Json.Parse(Json.Encode(config));
             using (var client = new SmtpClient(Json.Text(settings, "host"), Price(settings, "port"))) {
                 client.EnableSsl = true;

@@ -50,9 +50,9 @@ namespace TORTELIN
             return request;
         }
 
-        public async Task<MarketResponse> PostJsonAsync(string url, string json)
+        public Task<MarketResponse> PostJsonAsync(string url, string json)
         {
-            return Checked(await SendAsync(url, json, null));
+            return PostAsync(url, json, null);
         }
 
         /// <summary>
@@ -184,8 +184,9 @@ namespace TORTELIN
             {
                 foreach (var cookie in await page.CoreWebView2.CookieManager.GetCookiesAsync(endpoint))
                     cookies.Add(Store, new Cookie(cookie.Name, cookie.Value));
-                if (authorization == null && cookies.GetCookies(Store)["Rsi-Token"] != null)
-                    authorization = cookies.GetCookies(Store)["Rsi-Token"].Value;
+                Cookie session = cookies.GetCookies(Store)["Rsi-Token"];
+                if (authorization == null && session != null)
+                    authorization = session.Value;
             }
             byte[] body = Encoding.UTF8.GetBytes(json);
             WebRequest request = GetWebRequest(new Uri(url));
