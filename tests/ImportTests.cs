@@ -154,6 +154,26 @@ namespace TORTELIN.Tests
             Assert.Contains("75 secondes", Json.Text(Json.Get(Store(form).State, "progress"), "message"));
         });
 
+        // A signed-out import waiting on the hangar ends by its 60 s timeout while a session tick (dh) runs,
+        // and stays ended: no import starts again by itself.
+        [Fact]
+        public void AnImportEndedByItsTimeoutStaysEnded() => Ui.Run(() =>
+        {
+            var form = Ui.ShowMainForm();
+            PlayPages("{\"channel\":\"TORTELIN_ACCOUNT\",\"status\":\"disconnected\",\"handle\":\"\"}");
+            Ui.Ask(Ui.Dashboard(), "{\"id\":\"s\",\"method\":\"start\"}");
+            var wait = typeof(MainForm).GetField("hangarWaitUtc", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(Ui.PumpUntil(() => (DateTime)wait.GetValue(form) != DateTime.MinValue && !(bool)Field(form, "probing"), 5000));
+            typeof(MainForm).GetMethod("dh", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+            wait.SetValue(form, DateTime.UtcNow.AddSeconds(-61));
+            Assert.True(Ui.PumpUntil(() => Phase(form) == "error", 3000));
+            Ui.Pump(2500);
+            Assert.Equal("error", Phase(form));
+            Assert.Contains("60 secondes", Json.Text(Json.Get(Store(form).State, "progress"), "message"));
+            Assert.False((bool)Field(form, "pending"));
+            Assert.Equal("", Field(form, "job"));
+        });
+
         [Fact]
         public void SameAccountWithAnInventoryFinishesWithoutAScan() => Ui.Run(() =>
         {

@@ -39,18 +39,20 @@ namespace TORTELIN.Tests
             Assert.DoesNotContain("MainForm", captions);
         }
 
-        // This machine has no WebView2 runtime: the runtime check fails before any expiry check or
-        // window, and the start-failure dialog says so.
+        // The runtime check writes runtime-check.json beside the exe, before any expiry check or window:
+        // the runtime's version (here the stand-in's), the CLR version and the process bitness.
         [Fact]
-        public void DiagnoseWithoutTheRuntimeShowsTheStartFailureDialog()
+        public void DiagnoseWritesTheRuntimeCheck()
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime-check.json");
             File.Delete(file);
             string captions = "";
             Ui.Run(() => captions = CloseDialogsWhile(() => RunMain("--diagnose")));
-            Assert.Contains(":TORTELIN Hangar & CCU;", captions);
-            Assert.DoesNotContain("Bêta", captions);
-            Assert.False(File.Exists(file));
+            Assert.Equal("", captions);
+            var check = Ui.Parse(File.ReadAllText(file));
+            Assert.EndsWith("(stand-in)", (string)check["webview2"]);
+            Assert.Equal(Environment.Version.ToString(), check["dotnet"]);
+            Assert.Equal(Environment.Is64BitProcess, check["is64"]);
         }
     }
 }

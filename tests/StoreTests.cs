@@ -104,12 +104,15 @@ namespace TORTELIN.Tests
             Assert.Equal("refus", Get(State["currentWarbondOffers"], "shop.error"));
         });
 
-        // TORTELIN_CURRENT_WARBONDS (Receive calls GetCurrentWarbondOffers): store, upgrade (the page's template)
-        // and Warbond offers; a store whose pages never end gives the saved Warbond part with the error.
+        // TORTELIN_CURRENT_WARBONDS (Receive calls GetCurrentWarbondOffers): store, upgrade (the session of the
+        // answer core.js kept in the page) and Warbond offers, a CCU with its ship's catalog picture; a store
+        // whose pages never end gives the saved Warbond part with the error, a page without template a session miss.
         [Fact]
         public void CurrentWarbondsGatherStoreUpgradeAndWarbondOffers() => Ui.Run(() =>
         {
             Open(true);
+            Ui.PumpUntil(() => State.ContainsKey("catalog"), 3000);
+            State["catalog"] = Json.Parse("{\"ships\":[{\"name\":\"Beta\",\"srcLarge\":\"https://robertsspaceindustries.com/media/beta.jpg\"}]}");
             PageHook.Script = (core, script) => script.Contains("__tortelinOfferTemplate") ? Ui.Serializer.Serialize(Ui.Serializer.Serialize(new { session = new { offers = "x" } })) : null;
             var result = Call("GetCurrentWarbondOffers");
             Assert.Equal(new object[] { "alpha", "beta", "gamma" }, Each(result, "store.offers", "key"));
@@ -118,11 +121,45 @@ namespace TORTELIN.Tests
             Assert.Equal(new object[] { 10000, -1 }, Each(result, "warbond.shop.offers", "standardPrice"));
             Assert.Equal(new object[] { "ccu:w2", "ccu:w3" }, Each(result, "warbond.ccu.offers", "id"));
             Assert.Equal(new object[] { 5000, -1 }, Each(result, "warbond.ccu.offers", "standardPrice"));
+            Assert.Equal(new object[] { "https://robertsspaceindustries.com/media/beta.jpg", "" }, Each(result, "warbond.ccu.offers", "image"));
             State["currentWarbondOffers"] = Get(result, "warbond");
             shop.EndlessPages = true;
+            PageHook.Script = null;
             result = Call("GetCurrentWarbondOffers");
             Assert.Equal("store:w2", Get(result, "warbond.shop.offers.0.id"));
             Assert.StartsWith("La boutique RSI contient trop de pages.", (string)Get(result, "warbond.shop.error"));
+            Assert.Equal("session", Get(result, "upgrades.error"));
+            Assert.Equal("TORTELIN_SESSION_MISS:TEMPLATE", Get(result, "upgrades.evidence"));
+        });
+
+        // One RSI session: signed in in the RSI window, its cookie reaches the site from the hidden current-offers
+        // page's request (played: a fetch with the page's cookies), and the identity window's view holds it.
+        [Fact]
+        public void HiddenRsiPagesShareTheRsiWindowsSession() => Ui.Run(() =>
+        {
+            Open();
+            var ensure = (Task)typeof(MainForm).GetMethod("EnsureRsi", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
+            Assert.True(Ui.PumpUntil(() => ensure.IsCompleted, 5000));
+            var rsi = ((WebView2)Field("rsi").GetValue(form)).CoreWebView2;
+            PageHook.SetCookie(rsi, Hangar, "Rsi-Token", "signed-in");
+            PageHook.Script = (core, script) =>
+            {
+                var id = Regex.Match(script, "requestId = (\"\\w+\")").Groups[1].Value;
+                if (id.Length > 0) core.CookieManager.GetCookiesAsync(Hangar).ContinueWith(t =>
+                {
+                    var request = System.Net.WebRequest.Create("https://robertsspaceindustries.com/graphql");
+                    request.Headers["Cookie"] = string.Join("; ", t.Result.Select(c => c.Name + "=" + c.Value));
+                    request.GetResponse().Close();
+                    PageHook.PostFromPage(core, "{\"type\":\"tortelin-current-offers\",\"requestId\":" + id + ",\"result\":{\"shop\":{},\"ccu\":{}}}");
+                });
+                return core == rsi ? "{\"status\":\"unknown\"}" : "{\"status\":\"connected\",\"handle\":\"Pilot\"}";
+            };
+            Call("FetchCurrentWarbondOffers");
+            lock (RsiSite.Requests) Assert.Contains(RsiSite.Requests, r => r.Path == "/graphql" && r.Headers["Cookie"] == "Rsi-Token=signed-in");
+            int views = PageHook.Created.Count;
+            rsi.Navigate(Hangar);
+            Assert.True(Ui.PumpUntil(() => PageHook.Created.Count > views, 5000));
+            Assert.Equal("signed-in", Wait(PageHook.Created.Last().CookieManager.GetCookiesAsync(Hangar)).Single().Value);
         });
 
         [Fact]

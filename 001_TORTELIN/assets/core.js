@@ -22,3 +22,20 @@ window.TORTELINCore = {
         return String(node.tagName === 'INPUT' ? node.value : node.textContent).trim();
     }
 };
+
+// The page keeps the answer that carries its session (an object root, or the first item of an array
+// root, holding `session`), such as the upgrade API's, as window.__tortelinOfferTemplate for the app
+// (OfferTemplateCapture). fetch is wrapped once per page.
+if (!window.__tortelinFetch) {
+    window.__tortelinFetch = window.fetch;
+    window.fetch = function () {
+        return window.__tortelinFetch.apply(this, arguments).then(function (response) {
+            response.clone().json().then(function (answer) {
+                var first = Array.isArray(answer) ? answer[0] : answer;
+                if (first && typeof first.session === 'object' && first.session)
+                    window.__tortelinOfferTemplate = answer;
+            }, function () { });
+            return response;
+        });
+    };
+}

@@ -92,7 +92,7 @@
       const art = (Array.isArray(catalog) ? catalog : []).find(item => key(item.name) === key(ship.name)) || {};
       for (const sku of skus.filter(sku => /warbond/i.test(sku.title || ''))) {
         const standardPrice = standard ? standard.upgradePrice : -1;
-        offers.push({ id: 'ccu:' + sku.id, name: ship.name || '', title: sku.title || '', category: 'CCU', from: start.name || '', image: within(art.posterImage, '/'), price: sku.upgradePrice, standardPrice: standardPrice > sku.upgradePrice ? standardPrice : -1, basis: 'Écart avec le même CCU standard', currency: 'EUR', tax: pricing.isTaxInclusive ? 'TTC' : 'HT', url: upgradeUrl });
+        offers.push({ id: 'ccu:' + sku.id, name: ship.name || '', title: sku.title || '', category: 'CCU', from: start.name || '', image: within(art.srcLarge, '/'), price: sku.upgradePrice, standardPrice: standardPrice > sku.upgradePrice ? standardPrice : -1, basis: 'Écart avec le même CCU standard', currency: 'EUR', tax: pricing.isTaxInclusive ? 'TTC' : 'HT', url: upgradeUrl });
       }
     }
     return { updated: new Date().toISOString(), offers: offers, source: site + upgrades };

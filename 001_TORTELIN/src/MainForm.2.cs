@@ -175,7 +175,7 @@ public sealed partial class MainForm : Form {
  }
  async void dh(object s,EventArgs e){
   CheckImportTimeout();
-  if(pending){await ProbeAccountForImport();await TryStart();}
+  if(pending){await ProbeAccount();await TryStart();}
  }
  /// <summary>
  /// Setting closing first makes the RSI form's closing handler let its form close instead of hiding

@@ -101,9 +101,9 @@ namespace TORTELIN {
             using (Microsoft.Web.WebView2.WinForms.WebView2 web = inspector) {
                 form.Controls.Add(web); form.Show(this);
                 try {
-                    // Reuses the RSIProfile user-data folder so this browser sees the same sign-in
+                    // Reuses the RSI window's user-data folder so this browser sees the same sign-in
                     // cookies.
-                    var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, Path.Combine(data, "RSIProfile"), null); await web.EnsureCoreWebView2Async(environment);
+                    var environment = await RsiEnvironment(); await web.EnsureCoreWebView2Async(environment);
                     var core = web.CoreWebView2; core.Settings.AreHostObjectsAllowed = false; core.Settings.AreDevToolsEnabled = false; core.Settings.IsPasswordAutosaveEnabled = false; core.Settings.IsGeneralAutofillEnabled = false; core.Settings.IsWebMessageEnabled = false;
                     core.NavigationStarting += delegate(Object s, CoreWebView2NavigationStartingEventArgs e) { if (!UrlPolicy.RSI(e.Uri)) e.Cancel = true; };
                     core.NewWindowRequested += delegate(Object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; };

@@ -63,7 +63,7 @@ int price = Price(upgrade, "upgradePrice");
 int standardPrice = Price(standard, "upgradePrice");
 // A saving is shown only when the standard upgrade costs more than the Warbond one; -1 marks no
 // comparison.
-options.Add(new { id = "ccu:" + Json.Text(upgrade, "id"), name = name, title = Json.Text(upgrade, "title"), category = "CCU", from = Json.Text(start, "name"), image = OfficialMedia(Json.Text(art, "posterImage")), price = price, standardPrice = standardPrice > price ? standardPrice : -1, basis = "Écart avec le même CCU standard", currency = "EUR", tax = Flag(pricing, "isTaxInclusive") ? "TTC" : "HT", url = UpgradeUrl });
+options.Add(new { id = "ccu:" + Json.Text(upgrade, "id"), name = name, title = Json.Text(upgrade, "title"), category = "CCU", from = Json.Text(start, "name"), image = OfficialMedia(Json.Text(art, "srcLarge")), price = price, standardPrice = standardPrice > price ? standardPrice : -1, basis = "Écart avec le même CCU standard", currency = "EUR", tax = Flag(pricing, "isTaxInclusive") ? "TTC" : "HT", url = UpgradeUrl });
 }
 }
 return new { updated = DateTime.UtcNow.ToString("o"), offers = options, source = MarketUrl };

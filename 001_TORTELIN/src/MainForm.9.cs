@@ -38,8 +38,7 @@ namespace TORTELIN
                     var result = new TaskCompletionSource<object>();
                     // The persistent profile folder keeps the store login between runs, so the
                     // hidden page sees the same session as the login window.
-                    string loginProfile = Path.Combine(data, "RSIProfile");
-                    CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, loginProfile, null);
+                    CoreWebView2Environment env = await RsiEnvironment();
                     await web.EnsureCoreWebView2Async(env);
                     var core = web.CoreWebView2;
                     core.Settings.AreHostObjectsAllowed = false;

@@ -408,9 +408,8 @@ namespace TORTELIN
             {
                 root = Path.Combine(data, "WebView2RSI-" + Process.GetCurrentProcess().Id);
             }
-            CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions();
-            options.AdditionalBrowserArguments = "--disable-background-networking";
-            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, root, options);
+            rsiRoot = root;
+            CoreWebView2Environment env = await RsiEnvironment();
             await rsi.EnsureCoreWebView2Async(env);
             rsi.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             rsi.CoreWebView2.Settings.AreDefaultScriptDialogsEnabled = false;

@@ -29,7 +29,7 @@ namespace TORTELIN
         public static async Task<string> ReadAsync(WebView2 page)
         {
             string raw = await page.ExecuteScriptAsync("(function(){var t=window.__tortelinOfferTemplate;return t?JSON.stringify(t):null})()");
-            return Json.Codec.Deserialize<string>(raw);
+            return raw == "null" ? null : Json.Codec.Deserialize<string>(raw);
         }
     }
 

@@ -1,9 +1,11 @@
 // A stand-in for the WebView2 runtime (NuGet Microsoft.Web.WebView2, namespace Microsoft.Web.WebView2.Core).
 // Its browser (Edge WebView2) exists only on Windows; this plain stand-in has no JavaScript engine and no
 // network. Same names and signatures as the real package, only the members the app calls. What a page
-// would do is played through Microsoft.Web.WebView2.StandIn.PageHook.
+// would do is played through Microsoft.Web.WebView2.StandIn.PageHook. It is the browser runtime on these
+// machines: the runtime check (GetAvailableBrowserVersionString) answers with the stand-in's own version.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.StandIn;
@@ -15,18 +17,35 @@ namespace Microsoft.Web.WebView2.Core
         internal readonly string Folder;
         internal CoreWebView2Environment(string userDataFolder) { Folder = userDataFolder; }
 
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
-            => Later(SynchronizationContext.Current, () => new CoreWebView2Environment(userDataFolder));
+        // The browser arguments each user-data folder was opened with in this process.
+        static readonly Dictionary<string, string> opened = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        // No Edge WebView2 runtime is installed here; the real package throws this when none is found.
+        // As the runtime, refuses a folder already opened with other browser arguments (ERROR_INVALID_STATE).
+        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
+            => Later(SynchronizationContext.Current, () =>
+            {
+                string arguments = options?.AdditionalBrowserArguments ?? "";
+                lock (opened)
+                {
+                    if (opened.TryGetValue(userDataFolder ?? "", out string first) && first != arguments)
+                        throw new COMException("The user data folder is in use with other environment options.", unchecked((int)0x8007139F));
+                    opened[userDataFolder ?? ""] = arguments;
+                }
+                return new CoreWebView2Environment(userDataFolder);
+            });
+
+        internal static void Forget() { lock (opened) opened.Clear(); }
+
+        // This stand-in is the browser runtime on these machines, so it answers as an installed runtime
+        // does, with a version of its own: the stand-in's assembly version, named as the stand-in's.
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder = null, CoreWebView2EnvironmentOptions environmentOptions = null)
-            => throw new WebView2RuntimeNotFoundException("WebView2 Runtime installation is missing.");
+            => typeof(CoreWebView2Environment).Assembly.GetName().Version + " (stand-in)";
 
         // Completes later through the UI thread's message loop, as the runtime's callbacks do.
         internal static Task<T> Later<T>(SynchronizationContext ui, Func<T> f)
         {
             var done = new TaskCompletionSource<T>();
-            (ui ?? new SynchronizationContext()).Post(_ => done.SetResult(f()), null);
+            (ui ?? new SynchronizationContext()).Post(_ => { try { done.SetResult(f()); } catch (Exception ex) { done.SetException(ex); } }, null);
             return done.Task;
         }
     }
@@ -34,11 +53,6 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2EnvironmentOptions
     {
         public string AdditionalBrowserArguments { get; set; }
-    }
-
-    public class WebView2RuntimeNotFoundException : Exception
-    {
-        public WebView2RuntimeNotFoundException(string message) : base(message) { }
     }
 
     public class CoreWebView2

@@ -45,11 +45,12 @@ namespace Microsoft.Web.WebView2.StandIn
         public static bool Download(CoreWebView2 core) => core.Download();
         public static void Crash(CoreWebView2 core) => core.Crash();
 
-        // Forgets every instance, answer, handler and cookie (between tests).
+        // Forgets every instance, answer, handler, cookie and opened folder (between tests).
         public static void Reset()
         {
             Created.Clear(); CoreCreated = null; Script = null; Fails = null; PostedToPage = null;
             CoreWebView2CookieManager.Forget();
+            CoreWebView2Environment.Forget();
         }
 
         internal static void Add(CoreWebView2 core)
