@@ -67,6 +67,9 @@ namespace TORTELIN.Tests
             var ex = Assert.ThrowsAny<Exception>(() => Call(form, "RefreshCatalog"));
             Assert.Contains("aucun modèle", ex.Message);
             Assert.Equal(2, Json.Array(Json.Get(State(form)["catalog"], "ships")).Length);
+            // Without a catalog, the RSI page's one is read only once the RSI window exists.
+            State(form).Remove("catalog");
+            Call(form, "RefreshCatalogFromPage");
         });
 
         // playerProfile: the citizen page of the account's handle; then the 24-hour cache; a stale

@@ -70,6 +70,12 @@ namespace TORTELIN.Tests
             Assert.Equal("running", Phase(form));
             int notices = PageHook.Posted(Ui.Dashboard()).Count(m => m.Contains("stateChanged"));
             Scan(job, "progress", Pledge("A"), 1);
+            // A hangar page reloaded mid-scan is not navigated again.
+            int loads = 0;
+            Rsi().NavigationStarting += (s, e) => loads++;
+            Rsi().Navigate(Rsi().Source);
+            Ui.Pump(300);
+            Assert.Equal(1, loads);
             Scan(job, "progress", Pledge("A") + "," + Pledge("B"), 2);
             Scan(job, "complete", Pledge("A") + "," + Pledge("B"), 2);
             Assert.True(Ui.PumpUntil(() => Phase(form) == "complete", 3000));

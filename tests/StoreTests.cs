@@ -162,6 +162,25 @@ namespace TORTELIN.Tests
             Assert.Equal("signed-in", Wait(PageHook.Created.Last().CookieManager.GetCookiesAsync(Hangar)).Single().Value);
         });
 
+        // CheckWarbondProgram: the page's answer (type, codever, programs, program) and the saved source's
+        // hash give the mail's fields; a page without the program is an error.
+        [Fact]
+        public void WarbondProgramIsCheckedAgainstTheSavedSource() => Ui.Run(() =>
+        {
+            Open(true);
+            string page = "{\"type\":\"tortelin-warbond-v1\",\"codever\":1,\"programs\":[{\"id\":\"7\"}],\"program\":{\"id\":\"7\",\"delivery\":null,\"deliveryerrors\":null}}";
+            var program = Json.Map(Json.Get(Json.Parse(page), "program"));
+            program.Remove("delivery"); program.Remove("deliveryerrors"); program["delivery"] = null; program["deliveryerrors"] = null;
+            string hash = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(Json.Encode(program)))).Replace("-", "").ToLowerInvariant();
+            State["lastLoadout"] = Json.Parse("{\"warbondSource\":{\"snapshotHash\":\"" + hash + "\"}}");
+            State["pledgeOperations"] = new object[0];
+            State["profile"] = Json.Parse("{\"email\":\"pilot@example.com\"}");
+            PageHook.Script = (core, script) => script.Contains("tortelin-warbond-v1") ? page : null;
+            Assert.Equal("pilot@example.com", Get(Call("CheckWarbondProgram", "7"), "email"));
+            PageHook.Script = (core, script) => "null";
+            Assert.Equal("warbond-source", Get(Call("CheckWarbondProgram", "7"), "error"));
+        });
+
         [Fact]
         public void ASecondWarbondCheckIsRefusedWhileOneRuns() => Ui.Run(() =>
         {

@@ -14,6 +14,8 @@ public sealed partial class MainForm : Form {
   // empty object) and polls every 250 ms until 14 s of page time at most. It clears delivery and
   // deliveryerrors on the program before returning it.
   var r=await rsi.ExecuteScriptAsync("(()=>{const wanted="+Json.Encode(id)+";const sameProgram=item=>item&&(item.id===wanted||String(item.id)===String(Number(wanted)));function page(){const programs=window.__TORTELINWarbondPrograms;if(programs){const program=programs.find(sameProgram);if(program)return{programs,program}};const state=window.__NUXT__&&window.__NUXT__.state;const message=state&&state.mails&&state.mails.message;if(!message)return null;const program=(message.programs||[]).find(item=>item.status==='active'&&item.gemdeliveryoptions&&item.gemdeliveryoptions.some(option=>option.status==='active'&&option.componenttype==='ships'&&option.availableslots>0));return program?{programs:message.programs||[],program}:null}function wait(){return new Promise(resolve=>{let done=false;const finish=()=>{if(!done){done=true;resolve(page()||{})}};setTimeout(finish,4000);function step(){const value=page();if(value)return resolve(value);if(done)return;if(performance.now()>14000)return finish();setTimeout(step,250)}step()})}return wait().then(page=>{if(!(page&&page.program))return null;page.program.delivery=null;page.program.deliveryerrors=null;return{type:'tortelin-warbond-v1',codever:1,programs:page.programs,program:page.program}})})()");
+  // A page without the program answers null, which is a warbond-source error as well.
+  if(r=="null")return new{error="warbond-source"};
   var value=(Dictionary<string,object>)Json.ParseLoose(r?.ToString());
   var expected=(Dictionary<string,object>)StateStore.Clone((Dictionary<string,object>)Json.Get(store.State,"lastLoadout.warbondSource"));
   var snapshot=Json.Map(value["program"]);
@@ -25,10 +27,10 @@ public sealed partial class MainForm : Form {
   // SHA-256 of the JSON text, as lowercase hex with no dashes, so it can be compared as a string
   // with the stored snapshotHash.
   string hash(object v){using(var s=SHA256.Create())return BitConverter.ToString(s.ComputeHash(Encoding.UTF8.GetBytes(Json.Encode(v)))).Replace("-","").ToLowerInvariant();}
-  // The result must carry exactly type, codever and programs/program, the version tag and codever
+  // The result must carry exactly type, codever, programs and program, the version tag and codever
   // 1, and the program with the saved delivery fields put back must hash to the stored
   // snapshotHash. Any difference is reported as a warbond-source error.
-  if(value.Count!=3||!((string)value["type"]).Equals("tortelin-warbond-v1")||(int)value["codever"]!=1||!hash((object)snapshot).Equals(expected["snapshotHash"]))return new{error="warbond-source"};
+  if(value.Count!=4||!((string)value["type"]).Equals("tortelin-warbond-v1")||(int)value["codever"]!=1||!hash((object)snapshot).Equals(expected["snapshotHash"]))return new{error="warbond-source"};
   var refreshed=new List<object>();bool matched=false;
   // Rebuilds the program list with the fetched program in place of the one whose id matches
   // exactly as a string. If no id matches, the request fails below.

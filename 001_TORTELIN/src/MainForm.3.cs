@@ -102,6 +102,8 @@ namespace TORTELIN
                 core.Navigate(Home);
                 if (!show) rsiForm.Hide();
             }
+            // A failed creation closes the window it showed, so a retry does not leave it behind.
+            catch { rsiForm.Dispose(); rsi = null; throw; }
             finally { initializingRsi = false; }
         }
     }

@@ -409,8 +409,17 @@ namespace TORTELIN
                 root = Path.Combine(data, "WebView2RSI-" + Process.GetCurrentProcess().Id);
             }
             rsiRoot = root;
-            CoreWebView2Environment env = await RsiEnvironment();
-            await rsi.EnsureCoreWebView2Async(env);
+            try
+            {
+                CoreWebView2Environment env = await RsiEnvironment();
+                await rsi.EnsureCoreWebView2Async(env);
+            }
+            catch
+            {
+                // A failed creation clears the flag, so a later call can try again.
+                initializingRsi = false;
+                throw;
+            }
             rsi.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             rsi.CoreWebView2.Settings.AreDefaultScriptDialogsEnabled = false;
             rsi.CoreWebView2.Settings.IsScriptEnabled = true;
@@ -420,10 +429,12 @@ namespace TORTELIN
                 try { await ApplyScannerResources(false); } catch { }
                 if (scanning)
                 {
-                    // If the page reloads during a scan, it is sent back to the hangar, or to the
-                    // upgrade page if it drifted elsewhere. This way the scanner is
-                    // re-established.
-                    rsi.CoreWebView2.Navigate(UrlPolicy.Hangar(rsi.CoreWebView2.Source) ? rsi.CoreWebView2.Source : UpgradeUrl);
+                    // If the page drifted off the hangar during a scan, it is sent to the upgrade
+                    // page. A page is never navigated to itself, as that load would end here again:
+                    // a reloaded hangar page stays, and the status timer re-establishes the scanner.
+                    string target = UrlPolicy.Hangar(rsi.CoreWebView2.Source) ? rsi.CoreWebView2.Source : UpgradeUrl;
+                    if (target != rsi.CoreWebView2.Source)
+                        rsi.CoreWebView2.Navigate(target);
                     return;
                 }
                 if (UrlPolicy.Hangar(rsi.CoreWebView2.Source))
@@ -450,8 +461,7 @@ namespace TORTELIN
             rsi.CoreWebView2.Navigate(UpgradeUrl);
             if (show)
                 rsiForm.Show();
-            // initializingRsi is cleared only on success. If any await above throws, it stays true
-            // and later calls get the "already opening" error.
+            // initializingRsi is cleared here on success, and above when the browser creation fails.
             initializingRsi = false;
             // The session timer is tightened to 2 seconds here, but a re-probe still happens only
             // when the last identity check is at least 120 seconds old.
@@ -573,7 +583,7 @@ namespace TORTELIN
             // is due for a refresh.
             bool needsScript = !store.CatalogAccepted || store.ShouldRefreshCatalog(DateTime.UtcNow);
             if (needsScript) try { await ApplyScannerResources(false); } catch { }
-            if (!needsScript) return;
+            if (!needsScript || rsi == null || rsi.CoreWebView2 == null) return;
             try
             {
                 string json = await rsi.CoreWebView2.ExecuteScriptAsync("JSON.stringify(window.__tortelinCatalogStatus||null)");
@@ -1010,7 +1020,7 @@ namespace TORTELIN
                     throw new Exception("Aucune offre RSI n’est chargée pour le moment.");
                 using (MarketClient client = new MarketClient(rsi, MarketUrl, CancellationToken.None))
                 {
-                    object product = Json.Parse(await PostStoreEndpoint(client, MarketUrl, new { query = "query StoreUxcatalogAvailabilityQuery(\n  $name: String!\n  $context: ContextInput\n  ) {\n  store(name: \"pledge\", browse: true) {\n    context(value: $context) {\n      pricing {\n        currency\n        exchangeRate\n        isTaxInclusive\n        taxRate\n      }\n    }\n    products(query: {slug: {eq: $name}}) {\n      id\n      title\n      skus {\n        id\n        title\n        available\n      }\n    }\n  }\n}" }));
+                    object product = Json.Parse(await PostStoreEndpoint(client, MarketUrl, new { query = "query StoreUxcatalogAvailabilityQuery(\n  $name: String!\n  $context: ContextInput\n  ) {\n  store(name: \"pledge\", browse: true) {\n    context(value: $context) {\n      pricing {\n        currency\n        exchangeRate\n        isTaxInclusive\n        taxRate\n      }\n    }\n    products(query: {slug: {eq: $name}}) {\n      id\n      title\n      skus {\n        id\n        title\n        available\n      }\n    }\n  }\n}", variables = new { name = "pledge" } }));
                     object item = Json.Get(Json.Get(Json.Get(Json.Get(product, "data"), "store"), "products"), 0);
                     if (item == null)
                         throw new Exception("Le bon d’achat RSI est introuvable ou temporairement indisponible.");
@@ -1059,7 +1069,7 @@ namespace TORTELIN
                                 throw new Exception("RSI n’a pas fourni d’autorisation de consultation.");
                             await Task.Delay(20);
                         }
-                        futures[index] = client.PreparePostJsonAsync(MarketUrl, Json.Encode(new { query = queries[index] }), authorization[0], were => were.Select(action => action.Catch(fail => { if (fail is MarketAuthorizationExpiredException) were.ForEach(task => Task.Run(() => task.ContinueWith(ignored => { })).ConfigureAwait(false)); throw fail; })).ToList());
+                        futures[index] = client.PreparePostJsonAsync(MarketUrl, Json.Encode(new { query = queries[index], variables = new { name = "pledge" } }), authorization[0], were => were.Select(action => action.Catch(fail => { if (fail is MarketAuthorizationExpiredException) were.ForEach(task => Task.Run(() => task.ContinueWith(ignored => { })).ConfigureAwait(false)); throw fail; })).ToList());
                     }
                     for (int index = 0; index < queries.Count; index++)
                     {

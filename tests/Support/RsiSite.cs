@@ -97,6 +97,8 @@ namespace TORTELIN.Tests
             var j = Ui.Parse(request.Body);
             string q = j.TryGetValue("query", out object v) ? (string)v : "";
             var vars = j.TryGetValue("variables", out v) ? v as Dictionary<string, object> : null;
+            // As GraphQL does, a query that declares $name as required is refused without it.
+            if (Regex.IsMatch(q, @"\$name:\s*String!") && vars?.ContainsKey("name") != true) return new RsiReply("{\"errors\":[{\"message\":\"$name missing\"}]}");
             if (request.Path == "/api/store/setCurrency") euro = Euro && (j.TryGetValue("currency", out v) || j.TryGetValue("currencyCode", out v)) && "EUR".Equals(v);
             if (request.Path.StartsWith("/api/")) return new RsiReply("{}");
             var pricing = new { currencyCode = euro ? "EUR" : "USD", exponent = 2, exchangeRate = 9200, taxRate = 0, isTaxInclusive = false, taxInclusive = true };
