@@ -170,7 +170,7 @@ namespace TORTELIN.Tests
             Ui.Ask(Ui.Dashboard(), "{\"id\":\"s\",\"method\":\"start\"}");
             var wait = typeof(MainForm).GetField("hangarWaitUtc", BindingFlags.NonPublic | BindingFlags.Instance);
             Assert.True(Ui.PumpUntil(() => (DateTime)wait.GetValue(form) != DateTime.MinValue && !(bool)Field(form, "probing"), 5000));
-            typeof(MainForm).GetMethod("dh", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+            typeof(MainForm).GetMethod("OnSessionTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
             wait.SetValue(form, DateTime.UtcNow.AddSeconds(-61));
             Assert.True(Ui.PumpUntil(() => Phase(form) == "error", 3000));
             Ui.Pump(2500);

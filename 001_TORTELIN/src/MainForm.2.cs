@@ -151,7 +151,7 @@ public sealed partial class MainForm : Form {
   if(session==null)return new Dictionary<string,object>{{"TORTELIN_SESSION_MISS",true},{"diag","PARSE"}};
   return session;
  }
- void de(object s,EventArgs e){
+ void OnBetaExpiryTick(object s,EventArgs e){
   if(BetaExpiry.IsExpired(DateTime.UtcNow)){
    betaExpiryTimer.Stop();
    // The form is closed before the message box is shown, and the timer is stopped so the message
@@ -160,7 +160,7 @@ public sealed partial class MainForm : Form {
    MessageBox.Show("Cette version bêta TORTELIN Hangar CCU a expiré le 29 octobre 2026.\nContactez StarWarden sur Discord pour obtenir la nouvelle version.\n\nVotre hangar et vos chaînes enregistrées sont conservés sur ce PC.","Bêta TORTELIN terminée");
   }
  }
- void df(object s,EventArgs e){
+ void OnDeepLinkTick(object s,EventArgs e){
   try{string p=System.IO.Path.Combine(data,"open-chain.txt");
    if(!dashboardReady || !File.Exists(p) || dashboard.CoreWebView2==null || !UrlPolicy.Dashboard(dashboard.CoreWebView2.Source))return;
    // An id longer than 1000 characters is discarded. The file is deleted in either case, so the
@@ -172,10 +172,10 @@ public sealed partial class MainForm : Form {
    Activate();
   }catch{}
  }
- async void dg(object s,EventArgs e){
+ async void OnMainFormShown(object s,EventArgs e){
   try{await InitializeDashboard();}catch(Exception ex){MessageBox.Show(this,"Impossible d'ouvrir l'interface : "+ex.Message,Text);}
  }
- async void dh(object s,EventArgs e){
+ async void OnSessionTick(object s,EventArgs e){
   CheckImportTimeout();
   if(pending){await ProbeAccount();await TryStart();}
  }
@@ -183,27 +183,27 @@ public sealed partial class MainForm : Form {
  /// Setting closing first makes the RSI form's closing handler let its form close instead of hiding
  /// it. An import still in progress is saved as an error, and the last complete inventory is kept.
  /// </summary>
- void di(object s,FormClosingEventArgs e){closing=true;betaExpiryTimer.Stop();deepLinkTimer.Stop();timer.Stop();if(pending||scanning){store.Progress("error","L'application a été fermée pendant l'import. Le dernier inventaire complet est conservé.",Pages());try{store.Save();}catch{}}sessionTimer.Stop();if(identityForm!=null)identityForm.Dispose();if(rsiForm!=null)rsiForm.Dispose();}
- static void dj(object s,CoreWebView2NavigationStartingEventArgs e){if(!UrlPolicy.Local(e.Uri))e.Cancel=true;}
- static void dk(object s,CoreWebView2PermissionRequestedEventArgs e){e.State=CoreWebView2PermissionState.Deny;}
- void dl(object s,CoreWebView2NavigationCompletedEventArgs e)=>dashboardReady=e.IsSuccess;
- [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async void dm(object s,EventArgs e){
+ void OnMainFormClosing(object s,FormClosingEventArgs e){closing=true;betaExpiryTimer.Stop();deepLinkTimer.Stop();timer.Stop();if(pending||scanning){store.Progress("error","L'application a été fermée pendant l'import. Le dernier inventaire complet est conservé.",Pages());try{store.Save();}catch{}}sessionTimer.Stop();if(identityForm!=null)identityForm.Dispose();if(rsiForm!=null)rsiForm.Dispose();}
+ static void OnDashboardNavigationStarting(object s,CoreWebView2NavigationStartingEventArgs e){if(!UrlPolicy.Local(e.Uri))e.Cancel=true;}
+ static void OnDashboardPermissionRequested(object s,CoreWebView2PermissionRequestedEventArgs e){e.State=CoreWebView2PermissionState.Deny;}
+ void OnDashboardNavigationCompleted(object s,CoreWebView2NavigationCompletedEventArgs e)=>dashboardReady=e.IsSuccess;
+ [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async void OnProbeAccount(object s,EventArgs e){
   await ProbeAccount();
  }
- void dn(object s,EventArgs e){rsiForm.Hide();Activate();}
+ void OnBackToApp(object s,EventArgs e){rsiForm.Hide();Activate();}
  /// <summary>
  /// Until the main form is closing, closing the RSI window only hides it, so the WebView stays
  /// alive.
  /// </summary>
- void dp(object s,FormClosingEventArgs e){if(!closing){e.Cancel=true;rsiForm.Hide();Activate();}}
- static void dq(object s,CoreWebView2PermissionRequestedEventArgs e){e.State=CoreWebView2PermissionState.Deny;}
- static void dr(object s,CoreWebView2DownloadStartingEventArgs e){e.Cancel=true;}
+ void OnRsiFormClosing(object s,FormClosingEventArgs e){if(!closing){e.Cancel=true;rsiForm.Hide();Activate();}}
+ static void OnRsiPermissionRequested(object s,CoreWebView2PermissionRequestedEventArgs e){e.State=CoreWebView2PermissionState.Deny;}
+ static void OnRsiDownloadStarting(object s,CoreWebView2DownloadStartingEventArgs e){e.Cancel=true;}
  /// <summary>
  /// about:blank is allowed only during logout. Any allowed navigation during a scan aborts that
  /// scan.
  /// </summary>
- void ds(object s,CoreWebView2NavigationStartingEventArgs e){if(loggingOut && e.Uri=="about:blank")return;if(!UrlPolicy.RSI(e.Uri))e.Cancel=true;else if(scanning)FinishError("La page RSI a changé pendant la lecture. Relance la synchronisation.");}
- [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async void dt(object s,CoreWebView2NavigationCompletedEventArgs e){
+ void OnRsiNavigationStarting(object s,CoreWebView2NavigationStartingEventArgs e){if(loggingOut && e.Uri=="about:blank")return;if(!UrlPolicy.RSI(e.Uri))e.Cancel=true;else if(scanning)FinishError("La page RSI a changé pendant la lecture. Relance la synchronisation.");}
+ [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async void OnRsiNavigationCompleted(object s,CoreWebView2NavigationCompletedEventArgs e){
   if(loggingOut){
    // Logout finishes only once the blank page has loaded, and earlier completions are ignored.
    if(rsi.Source.AbsoluteUri!="about:blank")return;
@@ -231,7 +231,7 @@ public sealed partial class MainForm : Form {
   // other page aborts with nothing saved.
   if((scanning?"about:blank":UrlPolicy.InstalledSource)!=rsi.Source.AbsoluteUri)FinishError("Navigation RSI inattendue. Aucune donnée incomplète n’a été enregistrée.");
  }
- void du(object s,CoreWebView2ProcessFailedEventArgs e){if(pending||scanning)FinishError("La fenêtre RSI s'est arrêtée. Ferme puis relance l'application.");}
+ void OnRsiProcessFailed(object s,CoreWebView2ProcessFailedEventArgs e){if(pending||scanning)FinishError("La fenêtre RSI s'est arrêtée. Ferme puis relance l'application.");}
  void OnNavigationStarting(object s,CoreWebView2NavigationStartingEventArgs e){if(loggingOut||closing||!UrlPolicy.RSI(e.Uri))e.Cancel=true;}
  static void OnNewWindowRequested(object s,CoreWebView2NewWindowRequestedEventArgs e)=>e.Handled=true;
  static void OnPermissionRequested(object s,CoreWebView2PermissionRequestedEventArgs e)=>e.State=CoreWebView2PermissionState.Deny;

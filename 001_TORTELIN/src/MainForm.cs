@@ -188,7 +188,7 @@ namespace TORTELIN
             };
             deepLinkTimer.Start();
             Shown += async (s, e) => await InitializeDashboard();
-            sessionTimer.Tick += dh;
+            sessionTimer.Tick += OnSessionTick;
             // The status poll only runs during a scan. An error text reported by the page script
             // ends the import through FinishError.
             timer.Tick += async (s, e) =>
@@ -457,7 +457,7 @@ namespace TORTELIN
             rsi.CoreWebView2.PermissionRequested += (s, e) => { if (e.PermissionKind != CoreWebView2PermissionKind.ClipboardRead || !UrlPolicy.App(e.Uri)) e.State = CoreWebView2PermissionState.Deny; };
             rsi.CoreWebView2.DownloadStarting += (s, e) => e.Cancel = true;
             rsi.CoreWebView2.WebMessageReceived += OnRsiMessage;
-            rsi.CoreWebView2.ProcessFailed += du;
+            rsi.CoreWebView2.ProcessFailed += OnRsiProcessFailed;
             rsi.CoreWebView2.Navigate(UpgradeUrl);
             if (show)
                 rsiForm.Show();
