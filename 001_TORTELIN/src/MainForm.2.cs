@@ -75,9 +75,9 @@ public sealed partial class MainForm : Form {
   using(var client=new MarketClient(data)){
    ship=await StoreQuery(client,search,new{name="SHIP",pagesize=1200});
    // Stops at the first failed query, so the CCU query is never sent when the ship query fails.
-   if(ship is Dictionary<string,object> failed && failed.ContainsKey("error"))return failed;
+   if(ship is Dictionary<string,object> shipFailure && shipFailure.ContainsKey("error"))return shipFailure;
    ccu=await StoreQuery(client,search,new{name="CCU",pagesize=1200});
-   if(ccu is Dictionary<string,object> failed2 && failed2.ContainsKey("error"))return failed2;
+   if(ccu is Dictionary<string,object> ccuFailure && ccuFailure.ContainsKey("error"))return ccuFailure;
    }
   var resources=new List<object>();
   void add(object response){var r=(Json.Get(Json.Get(Json.Get(response,"data"),"store"),"resources") as object[]); if(r!=null)foreach(var x in r) resources.Add(x);}

@@ -49,10 +49,10 @@ namespace TORTELIN {
                     // checked again before anything is committed.
                     if (!pending || this.job != active || closing || loggingOut) return;
                     if (UrlPolicy.Hangar(rsi.CoreWebView2.Source)) {
-                        string page = Json.Text(Json.Get(store.State, "account"), "handle");
-                        // An empty page handle skips the check. Otherwise the handle shown on the
-                        // page must match the connected account, ignoring case.
-                        if (page.Length > 0 && !string.Equals(page, connectedHandle, StringComparison.OrdinalIgnoreCase)) throw new Exception("Cet inventaire appartient à " + page + ". Reconnectez ce compte pour le synchroniser.");
+                        string savedHandle = Json.Text(Json.Get(store.State, "account"), "handle");
+                        // An empty saved handle skips the check. Otherwise the handle of the saved
+                        // account must match the connected account, ignoring case.
+                        if (savedHandle.Length > 0 && !string.Equals(savedHandle, connectedHandle, StringComparison.OrdinalIgnoreCase)) throw new Exception("Cet inventaire appartient à " + savedHandle + ". Reconnectez ce compte pour le synchroniser.");
                         // pending is cleared and scanning set before the scanner is injected, so
                         // Evaluate cannot start a second scan during the await below.
                         pending = false;
@@ -144,7 +144,7 @@ namespace TORTELIN {
         /// A reload drops the page's scanner, so when the page reports no scan the current job is
         /// started again in it.
         /// </summary>
-        private async Task ensureRunning() {
+        private async Task EnsureRunning() {
             if (await rsi.CoreWebView2.ExecuteScriptAsync("!!window.__tortelinStatus") == "true") return;
             await ApplyScannerResources(false);
             await ApplyScannerResources(true);

@@ -106,7 +106,7 @@ public sealed partial class MainForm:Form {
 					}
 					var destination=targetSkus.FirstOrDefault(s=>Json.Text(s,"id")==toId);
 					var skus=Json.Array(Json.Get(destination,"skus"))??new object[0];
-					var standard=skus.Where(s=>Json.Text(s,"title").IndexOf("warbond",StringComparison.OrdinalIgnoreCase)>=0&&Json.Get(s,"available") is bool&&(bool)Json.Get(s,"available")&&Price(s,"upgradePrice")>0).OrderBy(s=>Price(s,"upgradePrice")).FirstOrDefault();
+					var warbond=skus.Where(s=>Json.Text(s,"title").IndexOf("warbond",StringComparison.OrdinalIgnoreCase)>=0&&Json.Get(s,"available") is bool&&(bool)Json.Get(s,"available")&&Price(s,"upgradePrice")>0).OrderBy(s=>Price(s,"upgradePrice")).FirstOrDefault();
 					// The reference starts as the MSRP difference. For example, MSRPs of 100 and
 					// 150 give 50.
 					var reference=Price(dst,"msrp")-Price(src,"msrp");
@@ -116,8 +116,8 @@ public sealed partial class MainForm:Form {
 					if(standardSku!=null)reference=Price(standardSku,"upgradePrice");
 					// A Warbond SKU must be strictly cheaper than the reference. For example, a
 					// reference of 45 and a Warbond price of 45 give "unavailable".
-					if(standard==null||reference<=Price(standard,"upgradePrice")){output.Add(new{id=id,status="unavailable"});continue;}
-					output.Add(new{id=id,status="available",complete=true,priceComplete=true,skuId=Json.Text(standard,"id"),upgradePrice=Price(standard,"upgradePrice"),referencePrice=reference,currency="USD",tax="HT"});
+					if(warbond==null||reference<=Price(warbond,"upgradePrice")){output.Add(new{id=id,status="unavailable"});continue;}
+					output.Add(new{id=id,status="available",complete=true,priceComplete=true,skuId=Json.Text(warbond,"id"),upgradePrice=Price(warbond,"upgradePrice"),referencePrice=reference,currency="USD",tax="HT"});
 				}
 				// One timestamp is shared by both fields.
 				var confirmedAt=DateTime.UtcNow.ToString("o");var state=new{confirmedAt=confirmedAt,source=new{endpoint=MarketUrl,confirmedAt=confirmedAt,currency="USD",tax="HT",catalog=all},offers=output};

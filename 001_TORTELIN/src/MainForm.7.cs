@@ -94,10 +94,10 @@ namespace TORTELIN {
             // mail goes out only if it is still enabled and the address is unchanged.
             var livePrefs = Json.Get(store.State, "warbondPrefs");
             if (!(Json.Get(livePrefs, "emailEnabled") is bool) || !(bool)Json.Get(livePrefs, "emailEnabled") || Json.Text(livePrefs, "email") != target) return new { sent = false, reason = "settings-changed" };
-            var pending = Json.Map(item);
+            var alert = Json.Map(item);
             // Marked sending and published before the SMTP call, so the state shows an attempt is
             // in progress.
-            pending["emailStatus"] = "sending";
+            alert["emailStatus"] = "sending";
             Notify(true);
             try {
                 using (var client = new SmtpClient(Json.Text(config, "host"), Price(config, "port"))) {
@@ -125,14 +125,14 @@ namespace TORTELIN {
                         await client.SendMailAsync(message);
                     }
                 }
-                pending["emailStatus"] = "sent";
-                pending["emailSentAt"] = DateTime.UtcNow.ToString("o");
+                alert["emailStatus"] = "sent";
+                alert["emailSentAt"] = DateTime.UtcNow.ToString("o");
                 Notify(true);
                 return new { sent = true };
             } catch {
                 // Any failure during the send ends as failed and is published. The original
                 // exception is replaced by a user-facing message.
-                pending["emailStatus"] = "failed";
+                alert["emailStatus"] = "failed";
                 Notify(true);
                 throw new Exception("L’envoi du mail a échoué. La notification reste dans l’application. Vérifie le serveur d’envoi.");
             }

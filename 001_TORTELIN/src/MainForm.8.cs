@@ -133,12 +133,12 @@ foreach (object warbond in warbonds.Where(x => Flag(x, "isWarbond") && Flag(Json
     string basis = standardAmount > 0 ? "Remise RSI" : "";
     if (standardAmount < 0)
     {
-        bn link = new bn();
+        StandardEditionMatch match = new StandardEditionMatch();
         string path = new Uri(landing).AbsolutePath;
         // The standard edition is looked up by the offer's path with the trailing "-Warbond"
         // removed (8 characters); any other path gives an empty key.
-        link.key = path.EndsWith("-Warbond", StringComparison.OrdinalIgnoreCase) ? path.Substring(0, path.Length - 8) : "";
-        object standard = warbonds.FirstOrDefault(link.rx);
+        match.key = path.EndsWith("-Warbond", StringComparison.OrdinalIgnoreCase) ? path.Substring(0, path.Length - 8) : "";
+        object standard = warbonds.FirstOrDefault(match.Matches);
         if (standard != null)
         {
             object standardPrice = Json.Get(standard, "price");

@@ -143,7 +143,7 @@ namespace TORTELIN
         /// The text as the inside of a quoted GraphQL string: quotes, backslashes and control
         /// characters are escaped, so it cannot end the literal.
         /// </summary>
-        private static string SanitizeDiagnostic(string value)
+        private static string EscapeGraphQLString(string value)
         {
             string quoted = Json.Encode(value ?? "");
             return quoted.Substring(1, quoted.Length - 2);

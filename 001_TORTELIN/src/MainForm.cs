@@ -196,7 +196,7 @@ namespace TORTELIN
                 if (!scanning) return;
                 try
                 {
-                    await ensureRunning();
+                    await EnsureRunning();
                     string json = await rsi.CoreWebView2.ExecuteScriptAsync("JSON.stringify(window.__tortelinStatus||null)");
                     object result = Json.Parse(json);
                     if (result == null) return;
@@ -608,7 +608,7 @@ namespace TORTELIN
                         scanning = true;
                         timer.Interval = 1200;
                         timer.Start();
-                        await ensureRunning();
+                        await EnsureRunning();
                         return;
                     }
                 }
@@ -944,7 +944,7 @@ namespace TORTELIN
             // Logging out during a scan is refused because the scanner depends on the session.
             if (scanning)
                 throw new Exception("Déconnecte RSI seulement après la fin de l’import.");
-            ScriptResources assets = new ScriptResources(this.assets);
+            ScriptResources resources = new ScriptResources(assets);
             loggingOut = true;
             try
             {
@@ -966,7 +966,7 @@ namespace TORTELIN
             finally
             {
                 loggingOut = false;
-                try { assets.Dispose(); } catch { }
+                try { resources.Dispose(); } catch { }
             }
         }
 
@@ -1036,8 +1036,8 @@ namespace TORTELIN
                     if (sku == null)
                         throw new Exception("RSI ne propose actuellement aucun achat compatible pour ce bon.");
                     List<KeyValuePair<string, int>> lines = new List<KeyValuePair<string, int>>();
-                    foreach (object raw2 in (System.Collections.IEnumerable)wanted)
-                        lines.Add(new KeyValuePair<string, int>(ModelKey(Json.Text(raw2, "model")), Price(raw2, "price")));
+                    foreach (object ship in (System.Collections.IEnumerable)wanted)
+                        lines.Add(new KeyValuePair<string, int>(ModelKey(Json.Text(ship, "model")), Price(ship, "price")));
                     // Between 1 and 200 ships are allowed, which gives at most 7 batched queries
                     // of 30.
                     if (lines.Count < 1 || lines.Count > 200)
@@ -1052,7 +1052,7 @@ namespace TORTELIN
                         string selected = "";
                         for (int i = 0; i < count; i++)
                         {
-                            selected += "s" + i + ": eqp_shopProductEquivalents(\n    context: {}\n    isShop: true\n    isConfig: true\n    isFpsConfig: false\n    query: {codes: {value: \"" + SanitizeDiagnostic(lines[start + i].Key) + "\"}}\n  ) {\n    id\n    name\n    price\n    __typename\n  }\n";
+                            selected += "s" + i + ": eqp_shopProductEquivalents(\n    context: {}\n    isShop: true\n    isConfig: true\n    isFpsConfig: false\n    query: {codes: {value: \"" + EscapeGraphQLString(lines[start + i].Key) + "\"}}\n  ) {\n    id\n    name\n    price\n    __typename\n  }\n";
                         }
                         queries.Add("query StoreUxcatalogProductEquivalentsQuery(\n $name: String!\n ) {\n store(name: $name, browse: true) {\n products {\n skus {\n id\n available\n }\n __typename\n }\n __typename\n }\n " + selected + "}");
                     }
@@ -1069,7 +1069,7 @@ namespace TORTELIN
                                 throw new Exception("RSI n’a pas fourni d’autorisation de consultation.");
                             await Task.Delay(20);
                         }
-                        futures[index] = client.PreparePostJsonAsync(MarketUrl, Json.Encode(new { query = queries[index], variables = new { name = "pledge" } }), authorization[0], were => were.Select(action => action.Catch(fail => { if (fail is MarketAuthorizationExpiredException) were.ForEach(task => Task.Run(() => task.ContinueWith(ignored => { })).ConfigureAwait(false)); throw fail; })).ToList());
+                        futures[index] = client.PreparePostJsonAsync(MarketUrl, Json.Encode(new { query = queries[index], variables = new { name = "pledge" } }), authorization[0], posts => posts.Select(post => post.Catch(fail => { if (fail is MarketAuthorizationExpiredException) posts.ForEach(task => Task.Run(() => task.ContinueWith(ignored => { })).ConfigureAwait(false)); throw fail; })).ToList());
                     }
                     for (int index = 0; index < queries.Count; index++)
                     {

@@ -17,8 +17,8 @@ namespace TORTELIN
                 // file, so it works without showing a window or checking beta expiry.
                 if (args != null && args.Contains("--diagnose"))
                 {
-                    string core = CoreWebView2Environment.GetAvailableBrowserVersionString();
-                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime-check.json"), Json.Encode(new { webview2 = core, dotnet = Environment.Version.ToString(), is64 = Environment.Is64BitProcess }));
+                    string version = CoreWebView2Environment.GetAvailableBrowserVersionString();
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime-check.json"), Json.Encode(new { webview2 = version, dotnet = Environment.Version.ToString(), is64 = Environment.Is64BitProcess }));
                     return;
                 }
 

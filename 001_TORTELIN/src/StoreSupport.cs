@@ -10,10 +10,10 @@ namespace TORTELIN
     /// <summary>
     /// Finds the store item whose offer path is key (the standard edition of a Warbond offer).
     /// </summary>
-    public sealed class bn
+    public sealed class StandardEditionMatch
     {
         public string key;
-        public bool rx(object item)
+        public bool Matches(object item)
         {
             Uri url;
             return key.Length > 0 && Uri.TryCreate(new Uri("https://robertsspaceindustries.com"), Json.Text(item, "url"), out url) && string.Equals(url.AbsolutePath, key, StringComparison.OrdinalIgnoreCase);
