@@ -16,8 +16,8 @@ public sealed partial class MainForm : Form {
   var r=await rsi.ExecuteScriptAsync("(()=>{const wanted="+Json.Encode(id)+";const sameProgram=item=>item&&(item.id===wanted||String(item.id)===String(Number(wanted)));function page(){const programs=window.__TORTELINWarbondPrograms;if(programs){const program=programs.find(sameProgram);if(program)return{programs,program}};const state=window.__NUXT__&&window.__NUXT__.state;const message=state&&state.mails&&state.mails.message;if(!message)return null;const program=(message.programs||[]).find(item=>item.status==='active'&&item.gemdeliveryoptions&&item.gemdeliveryoptions.some(option=>option.status==='active'&&option.componenttype==='ships'&&option.availableslots>0));return program?{programs:message.programs||[],program}:null}function wait(){return new Promise(resolve=>{let done=false;const finish=()=>{if(!done){done=true;resolve(page()||{})}};setTimeout(finish,4000);function step(){const value=page();if(value)return resolve(value);if(done)return;if(performance.now()>14000)return finish();setTimeout(step,250)}step()})}return wait().then(page=>{if(!(page&&page.program))return null;page.program.delivery=null;page.program.deliveryerrors=null;return{type:'tortelin-warbond-v1',codever:1,programs:page.programs,program:page.program}})})()");
   // A page without the program answers null, which is a warbond-source error as well.
   if(r=="null")return new{error="warbond-source"};
-  var value=(Dictionary<string,object>)Json.ParseLoose(r?.ToString());
-  var expected=(Dictionary<string,object>)StateStore.Clone((Dictionary<string,object>)Json.Get(store.State,"lastLoadout.warbondSource"));
+  var value=(Dictionary<string,object>)Json.ParseLoose(r);
+  var expected=StateStore.Clone((Dictionary<string,object>)Json.Get(store.State,"lastLoadout.warbondSource"));
   var snapshot=Json.Map(value["program"]);
   foreach(var x in new[]{"delivery","deliveryerrors"})snapshot.Remove(x);
   // The page copy had these fields cleared, so the values from the last saved loadout are put back
@@ -30,7 +30,7 @@ public sealed partial class MainForm : Form {
   // The result must carry exactly type, codever, programs and program, the version tag and codever
   // 1, and the program with the saved delivery fields put back must hash to the stored
   // snapshotHash. Any difference is reported as a warbond-source error.
-  if(value.Count!=4||!((string)value["type"]).Equals("tortelin-warbond-v1")||(int)value["codever"]!=1||!hash((object)snapshot).Equals(expected["snapshotHash"]))return new{error="warbond-source"};
+  if(value.Count!=4||!((string)value["type"]).Equals("tortelin-warbond-v1")||(int)value["codever"]!=1||!hash(snapshot).Equals(expected["snapshotHash"]))return new{error="warbond-source"};
   var refreshed=new List<object>();bool matched=false;
   // Rebuilds the program list with the fetched program in place of the one whose id matches
   // exactly as a string. If no id matches, the request fails below.
@@ -83,17 +83,17 @@ public sealed partial class MainForm : Form {
   void add(object response){var r=(Json.Get(Json.Get(Json.Get(response,"data"),"store"),"resources") as object[]); if(r!=null)foreach(var x in r) resources.Add(x);}
   add(ship);add(ccu);
   var offers=new List<Dictionary<string,object>>();
-  foreach(var v in resources){var v2=(Dictionary<string,object>)v;
-   string nativeTitle=NodeSnapshot.RsiText(UiCollections.Text(v2,"nativename")),nativeType=NodeSnapshot.RsiText(UiCollections.Text(v2,"type"));
+  foreach(Dictionary<string,object> resource in resources){
+   string nativeTitle=NodeSnapshot.RsiText(UiCollections.Text(resource,"nativename")),nativeType=NodeSnapshot.RsiText(UiCollections.Text(resource,"type"));
    // Items with an empty type are kept. Items with any type other than "goods" are skipped,
    // compared without regard to case.
    if(nativeType.Length>0 && !nativeType.Equals("goods",StringComparison.OrdinalIgnoreCase))continue;
    // The price arrives as a JSON number and is cut toward zero to an int. A missing price gives 0,
    // so the item is dropped below.
-   int price=(int)Convert.ToDouble(Json.Get(Json.Get(v2,"nativepricing"),"price"));
+   int price=(int)Convert.ToDouble(Json.Get(Json.Get(resource,"nativepricing"),"price"));
    // Uses the slug when it is a string and falls back to the name alias. Offers with no key or a
    // price of zero or less are dropped.
-   string key=Json.Get(v2,"slug")is string s?s:UiCollections.Text(v2,"название");
+   string key=Json.Get(resource,"slug")is string s?s:UiCollections.Text(resource,"название");
    if(price>0 && key.Length>0)offers.Add(new Dictionary<string,object>{{"key",key},{"title",nativeTitle},{"price",price}});
   }
   var result=new Dictionary<string,object>{{"ok",true},{"offers",offers}};
@@ -107,8 +107,8 @@ public sealed partial class MainForm : Form {
   var session=Json.Map(await CurrentSection(() => ReadOfferTemplateSession(),"currentUpgrades"));
   if(session is Dictionary<string,object> sessionFailure && sessionFailure.ContainsKey("error"))return sessionFailure;
   // A session that is not a dictionary counts as "no current offers", not as an error.
-  var au=session as Dictionary<string,object>; if(au==null)return new{ok=true,current=false};
-  var result=new Dictionary<string,object>{{"ok",true}};foreach(var p in au)result[p.Key]=p.Value; return result;
+  if(session==null)return new{ok=true,current=false};
+  var result=new Dictionary<string,object>{{"ok",true}};foreach(var p in session)result[p.Key]=p.Value; return result;
  }catch{return new{error="api"};}}
  [System.Diagnostics.CodeAnalysis.SuppressMessage("Design","CA1031")] async Task<object> CurrentSection(Func<Task<object>> fetch,string key){
   const string sessionMiss="TORTELIN_SESSION_MISS";

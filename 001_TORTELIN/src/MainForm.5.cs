@@ -81,8 +81,7 @@ namespace TORTELIN {
             accountProbing = true;
             try {
                 string script = File.ReadAllText(Path.Combine(assets, "account-probe.js"));
-                string value = await rsi.CoreWebView2.ExecuteScriptAsync(script);
-                string raw = value;
+                string raw = await rsi.CoreWebView2.ExecuteScriptAsync(script);
                 // An "unknown" status while on the hangar falls back to checking in a separate
                 // hidden window.
                 if (UrlPolicy.Hangar(rsi.CoreWebView2.Source) && Json.Text(Json.Parse(raw), "status") == "unknown") raw = await ReadIdentity(script);
@@ -97,9 +96,8 @@ namespace TORTELIN {
         private async Task<string> ReadIdentity(string script) {
             // Opacity 0 keeps the window invisible while it still hosts a live browser.
             var identity = new IdentityWindow(); identity.Width = 850; identity.Height = 650; identity.ShowInTaskbar = false; identity.Opacity = 0; identityForm = identity;
-            var inspector = new WebView2(); inspector.Dock = DockStyle.Fill; var form = identityForm;
-            using (Microsoft.Web.WebView2.WinForms.WebView2 web = inspector) {
-                form.Controls.Add(web); form.Show(this);
+            using (var web = new WebView2 { Dock = DockStyle.Fill }) {
+                identity.Controls.Add(web); identity.Show(this);
                 try {
                     // Reuses the RSI window's user-data folder so this browser sees the same sign-in
                     // cookies.
@@ -115,11 +113,11 @@ namespace TORTELIN {
                     if (await System.Threading.Tasks.Task.WhenAny(loaded.Task, System.Threading.Tasks.Task.Delay(15000)) != loaded.Task || !await loaded.Task) return "{\"status\":\"unknown\"}";
                     // Polls up to 20 times at 500 ms, about 10 seconds in all, and stops early
                     // once the status is connected or disconnected.
-                    for (var index = 0; index < 20 && !form.IsDisposed && !loggingOut && !closing && UrlPolicy.RSI(core.Source); index++) {
+                    for (var index = 0; index < 20 && !identity.IsDisposed && !loggingOut && !closing && UrlPolicy.RSI(core.Source); index++) {
                         var raw = await core.ExecuteScriptAsync(script); var state = Json.Text(Json.Parse(raw), "status"); if (state == "connected" || state == "disconnected") return raw; await System.Threading.Tasks.Task.Delay(500);
                     }
                     return "{\"status\":\"unknown\"}";
-                } finally { form.Dispose(); if (identityForm == form) identityForm = null; }
+                } finally { identity.Dispose(); if (identityForm == identity) identityForm = null; }
             }
         }
     

@@ -85,8 +85,8 @@ public sealed partial class MainForm:Form {
 				// rate. Anything else reports nothing.
 				if(all==null||all.Length==0||available==null||Json.Text(pricing,"currencyCode")!="USD"||Price(pricing,"exponent")!=2||Json.Get(pricing,"isTaxInclusive")==null||(bool)Json.Get(pricing,"isTaxInclusive")||Price(pricing,"taxRate")!=0)throw new Exception("Devise ou catalogue RSI non reconnu : aucun prix n’est confirmé.");
 				var availableIds=new HashSet<string>(available.Select(s=>Json.Text(s,"id")));var targets=new Dictionary<string,object[]>();var output=new List<object>();
-				foreach(var wAny in ws){
-					var row=wAny;var id=Json.Text(row,"id");var from=Json.Text(row,"from");var to=Json.Text(row,"to");
+				foreach(var row in ws){
+					var id=Json.Text(row,"id");var from=Json.Text(row,"from");var to=Json.Text(row,"to");
 					if(id.Length==0||id.Length>2500||from.Length>200||to.Length>200)throw new Exception("Maillon surveillé invalide.");
 					var src=all.FirstOrDefault(s=>ModelKey(Json.Text(s,"name"))==ModelKey(from));
 					var dst=all.FirstOrDefault(s=>ModelKey(Json.Text(s,"name"))==ModelKey(to));
@@ -120,8 +120,7 @@ public sealed partial class MainForm:Form {
 					output.Add(new{id=id,status="available",complete=true,priceComplete=true,skuId=Json.Text(warbond,"id"),upgradePrice=Price(warbond,"upgradePrice"),referencePrice=reference,currency="USD",tax="HT"});
 				}
 				// One timestamp is shared by both fields.
-				var confirmedAt=DateTime.UtcNow.ToString("o");var state=new{confirmedAt=confirmedAt,source=new{endpoint=MarketUrl,confirmedAt=confirmedAt,currency="USD",tax="HT",catalog=all},offers=output};
-				return state;
+				var confirmedAt=DateTime.UtcNow.ToString("o");return new{confirmedAt=confirmedAt,source=new{endpoint=MarketUrl,confirmedAt=confirmedAt,currency="USD",tax="HT",catalog=all},offers=output};
 			}
 		}finally{checkingWarbonds=false;}
 	}

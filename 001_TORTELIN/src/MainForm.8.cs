@@ -69,7 +69,7 @@ options.Add(new { id = "ccu:" + Json.Text(upgrade, "id"), name = name, title = J
 return new { updated = DateTime.UtcNow.ToString("o"), offers = options, source = MarketUrl };
 }
 finally{
-if(client != null) ((IDisposable)client).Dispose();}
+if(client != null) client.Dispose();}
 }
 
 private async Task<object> BuyWarbondStore()
@@ -155,7 +155,7 @@ foreach (object warbond in warbonds.Where(x => Flag(x, "isWarbond") && Flag(Json
 }
 return new { updated = DateTime.UtcNow.ToString("o"), offers = options, source = CurrentStoreUrl };
 }
-        finally { if (client != null) ((IDisposable)client).Dispose(); }
+        finally { if (client != null) client.Dispose(); }
 }
 
 /// <summary>

@@ -708,7 +708,7 @@ namespace TORTELIN
             scanning = false;
             job = "";
             timer.Stop();
-            var abort = AbortScanner(interruptedRun);
+            _ = AbortScanner(interruptedRun);
             store.Progress("error", message, Pages());
             try
             {
@@ -1057,19 +1057,19 @@ namespace TORTELIN
                         queries.Add("query StoreUxcatalogProductEquivalentsQuery(\n $name: String!\n ) {\n store(name: $name, browse: true) {\n products {\n skus {\n id\n available\n }\n __typename\n }\n __typename\n }\n " + selected + "}");
                     }
                     List<object> pages = new List<object>();
-                    string[] authorization = new string[] { client.AddAuthorization(null) };
+                    string authorization = client.AddAuthorization(null);
                     List<Task<MarketResponse>>[] futures = new List<Task<MarketResponse>>[queries.Count];
                     for (int index = 0; index < queries.Count; index++)
                     {
                         // A query is only prepared once an authorization value is available. The
                         // wait gives up 15 seconds after the check started.
-                        while (authorization[0] == null)
+                        while (authorization == null)
                         {
                             if ((DateTime.UtcNow - started).TotalSeconds > 15)
                                 throw new Exception("RSI n’a pas fourni d’autorisation de consultation.");
                             await Task.Delay(20);
                         }
-                        futures[index] = client.PreparePostJsonAsync(MarketUrl, Json.Encode(new { query = queries[index], variables = new { name = "pledge" } }), authorization[0], posts => posts.Select(post => post.Catch(fail => { if (fail is MarketAuthorizationExpiredException) posts.ForEach(task => Task.Run(() => task.ContinueWith(ignored => { })).ConfigureAwait(false)); throw fail; })).ToList());
+                        futures[index] = client.PreparePostJsonAsync(MarketUrl, Json.Encode(new { query = queries[index], variables = new { name = "pledge" } }), authorization, posts => posts.Select(post => post.Catch(fail => { if (fail is MarketAuthorizationExpiredException) posts.ForEach(task => Task.Run(() => task.ContinueWith(ignored => { })).ConfigureAwait(false)); throw fail; })).ToList());
                     }
                     for (int index = 0; index < queries.Count; index++)
                     {
@@ -1083,14 +1083,14 @@ namespace TORTELIN
                             // Before the next batch, the authorization comes from the response. If
                             // the response has none, it is read from the RSI page instead.
                             string value = answer.ManagedAuthorization;
-                            authorization[0] = null;
+                            authorization = null;
                             if (value == null && (DateTime.UtcNow - started).TotalSeconds <= 15)
                                 try
                                 {
-                                    value = Json.Text(Json.Parse(Convert.ToString(await ((WebView2)rsi).ExecuteScriptAsync("(function(){try{return JSON.stringify({value:window.__tortelinStoreAuthorization||''})}catch(e){return JSON.stringify({value:''})}})()"))), "value");
+                                    value = Json.Text(Json.Parse(await rsi.ExecuteScriptAsync("(function(){try{return JSON.stringify({value:window.__tortelinStoreAuthorization||''})}catch(e){return JSON.stringify({value:''})}})()")), "value");
                                 }
                                 catch { value = null; }
-                            authorization[0] = client.AddAuthorization(value);
+                            authorization = client.AddAuthorization(value);
                         }
                     }
                     List<object> offers = new List<object>();
