@@ -271,7 +271,7 @@ namespace TORTELIN
                     File.Delete(Path.Combine(data, "catalog.json"));
                     store.Save();
                 }
-                dashboard.Cache().Cleanup("precious").Apply(dashboard);
+                _ = dashboard.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.WebSql | CoreWebView2BrowsingDataKinds.FileSystems);
                 dashboard.CoreWebView2.SetVirtualHostNameToFolderMapping("tortelin.local", assets, CoreWebView2HostResourceAccessKind.Allow);
                 dashboard.CoreWebView2.Navigate(UrlPolicy.DashboardUrl);
                 await RefreshCatalog();
@@ -357,9 +357,9 @@ namespace TORTELIN
                     {
                         if (view == null || view.CoreWebView2 == null) continue;
                         // While a scan was running, the RSI view gets a narrower cleanup than the
-                        // full "all" used in every other case. Cookies are deleted in both cases.
-                        if (view == rsi && wasScanning) await ((WebView2Cache)view.Cache().Cleanup("precious").Cleanup("service").Cleanup("scripts").Cleanup("php")).ApplyAsync(view);
-                        else await view.Cache().Cleanup("all").ApplyAsync(view);
+                        // whole profile cleared in every other case. Cookies are deleted in both cases.
+                        if (view == rsi && wasScanning) await view.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.WebSql | CoreWebView2BrowsingDataKinds.FileSystems | CoreWebView2BrowsingDataKinds.ServiceWorkers | CoreWebView2BrowsingDataKinds.CacheStorage | CoreWebView2BrowsingDataKinds.DiskCache);
+                        else await view.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.AllProfile);
                         view.CoreWebView2.CookieManager.DeleteAllCookies();
                     }
                     rsi.Reload();

@@ -76,39 +76,6 @@ namespace TORTELIN
     }
 
     /// <summary>
-    /// The browsing data to clear in a view, named by kind and cleared through its profile.
-    /// </summary>
-    public class WebView2Cache
-    {
-        static readonly Dictionary<string, CoreWebView2BrowsingDataKinds> Kinds = new Dictionary<string, CoreWebView2BrowsingDataKinds>
-        {
-            // What a site keeps for itself: local storage, IndexedDB, WebSQL, file systems.
-            { "precious", CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.WebSql | CoreWebView2BrowsingDataKinds.FileSystems },
-            { "service", CoreWebView2BrowsingDataKinds.ServiceWorkers },
-            // The scripts and responses a site caches itself.
-            { "scripts", CoreWebView2BrowsingDataKinds.CacheStorage },
-            // The HTTP cache of the server's pages.
-            { "php", CoreWebView2BrowsingDataKinds.DiskCache },
-            { "all", CoreWebView2BrowsingDataKinds.AllProfile },
-        };
-        CoreWebView2BrowsingDataKinds kinds;
-
-        public WebView2Cache Cleanup(string kind) { kinds |= Kinds[kind]; return this; }
-
-        /// <summary>
-        /// Starts the clearing without waiting for it.
-        /// </summary>
-        public void Apply(WebView2 view) { var clearing = ApplyAsync(view); }
-
-        public Task ApplyAsync(WebView2 view) { return view.CoreWebView2.Profile.ClearBrowsingDataAsync(kinds); }
-    }
-
-    public static class WebView2CacheExtensions
-    {
-        public static WebView2Cache Cache(this WebView2 view) { return new WebView2Cache(); }
-    }
-
-    /// <summary>
     /// An RSI user-data folder left by an earlier run: root-&lt;process id&gt;, the folder EnsureRsi
     /// falls back to when root can't be used.
     /// </summary>
