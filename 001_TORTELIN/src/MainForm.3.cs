@@ -35,7 +35,7 @@ namespace TORTELIN
                 if (!loggingOut && !closing) await ProbeAccount();
                 if (!loggingOut && !closing) await TryStart();
             };
-            core.Navigate("https://tortelin.local/dashboard.html");
+            core.Navigate(UrlPolicy.DashboardUrl);
             // The continuation discards the task result so a failing timer probe is not left
             // unobserved.
             sessionTimer.Tick += delegate { if (!loggingOut && !closing) ProbeAccount().ContinueWith(delegate { }); };
