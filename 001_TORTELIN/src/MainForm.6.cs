@@ -20,23 +20,23 @@ public sealed partial class MainForm:Form {
 		timer.Stop();Notify(false);
 		try{
 			if(rsi?.CoreWebView2!=null){
-				var d=rsi.CoreWebView2;rsiForm.Hide();d.Stop();
+				var core=rsi.CoreWebView2;rsiForm.Hide();core.Stop();
 				var doneBlank=new TaskCompletionSource<bool>();
 				EventHandler<CoreWebView2NavigationCompletedEventArgs> blank=(x,y)=>doneBlank.TrySetResult(true);
-				d.NavigationCompleted+=blank;
+				core.NavigationCompleted+=blank;
 				try{
-					d.Navigate("about:blank");
+					core.Navigate("about:blank");
 					// Logging out waits up to 10 seconds for the blank page to finish loading
 					// before any data is cleared. A timeout or failed load throws, and the catch
 					// block then sets the status to "unknown".
 					var first=await Task.WhenAny(doneBlank.Task,Task.Delay(10000));
 					if(first!=doneBlank.Task||!(await doneBlank.Task))throw new Exception("La fenêtre RSI n’a pas pu être arrêtée. Réessayez la déconnexion.");
-				}finally{d.NavigationCompleted-=blank;}
-				await d.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.AllProfile);
-				d.CookieManager.DeleteAllCookies();
+				}finally{core.NavigationCompleted-=blank;}
+				await core.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.AllProfile);
+				core.CookieManager.DeleteAllCookies();
 				// Cookies are read back after deletion. Any cookie still present throws, so the
 				// state is never marked logged out with a session still present.
-				var left=await d.CookieManager.GetCookiesAsync(Home);
+				var left=await core.CookieManager.GetCookiesAsync(Home);
 				if(left.Count!=0)throw new Exception("La session RSI n’a pas pu être effacée complètement. Réessayez.");
 				rsiForm.Dispose();rsiForm=null;rsi=null;
 			}
