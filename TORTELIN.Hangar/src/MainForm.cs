@@ -24,6 +24,8 @@ namespace TORTELIN
         private const string UpgradeUrl = "https://robertsspaceindustries.com/en/pledge/ship-upgrade-ccu";
         private const string MarketUrl = "https://robertsspaceindustries.com/pledge-store/api/upgrade/graphql";
         private const string CurrentStoreUrl = "https://robertsspaceindustries.com/graphql";
+        // What a site keeps for itself: local storage, IndexedDB, WebSQL, file systems.
+        private const CoreWebView2BrowsingDataKinds SiteStorage = CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.WebSql | CoreWebView2BrowsingDataKinds.FileSystems;
         private readonly string assets = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets");
         private readonly string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TORTELIN", "HangarCCU", "Data");
         private readonly WebView2 dashboard = new WebView2 { Dock = DockStyle.Fill };
@@ -271,7 +273,7 @@ namespace TORTELIN
                     File.Delete(Path.Combine(data, "catalog.json"));
                     store.Save();
                 }
-                _ = dashboard.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.WebSql | CoreWebView2BrowsingDataKinds.FileSystems);
+                _ = dashboard.CoreWebView2.Profile.ClearBrowsingDataAsync(SiteStorage);
                 dashboard.CoreWebView2.SetVirtualHostNameToFolderMapping("tortelin.local", assets, CoreWebView2HostResourceAccessKind.Allow);
                 dashboard.CoreWebView2.Navigate(UrlPolicy.DashboardUrl);
                 await RefreshCatalog();
@@ -358,7 +360,7 @@ namespace TORTELIN
                         if (view == null || view.CoreWebView2 == null) continue;
                         // While a scan was running, the RSI view gets a narrower cleanup than the
                         // whole profile cleared in every other case. Cookies are deleted in both cases.
-                        if (view == rsi && wasScanning) await view.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.WebSql | CoreWebView2BrowsingDataKinds.FileSystems | CoreWebView2BrowsingDataKinds.ServiceWorkers | CoreWebView2BrowsingDataKinds.CacheStorage | CoreWebView2BrowsingDataKinds.DiskCache);
+                        if (view == rsi && wasScanning) await view.CoreWebView2.Profile.ClearBrowsingDataAsync(SiteStorage | CoreWebView2BrowsingDataKinds.ServiceWorkers | CoreWebView2BrowsingDataKinds.CacheStorage | CoreWebView2BrowsingDataKinds.DiskCache);
                         else await view.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.AllProfile);
                         view.CoreWebView2.CookieManager.DeleteAllCookies();
                     }
